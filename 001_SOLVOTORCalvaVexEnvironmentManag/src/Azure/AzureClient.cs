@@ -19,7 +19,6 @@ using Azure.ResourceManager.KeyVault;
 using Azure.Security.KeyVault.Secrets;
 using SOLVOTOR.CalvaVex.Environment.Management.Azure.Exceptions;
 using SOLVOTOR.CalvaVex.Environment.Management.Helpers;
-using Context;
 using Microsoft.Azure.Management.Dns;
 using Microsoft.Azure.Management.Dns.Models;
 using Microsoft.Azure.Management.Fluent;
@@ -37,8 +36,8 @@ using Microsoft.Azure.Management.Dns.Models;
 
 namespace SOLVOTOR.CalvaVex.Environment.Management.Azure
 {
-    using Environment = Context.Environment;
-    using Region = Context.Region;
+    using Environment = SOLVOTOR.CalvaVex.Environment.Management.Environment;
+    using Region = SOLVOTOR.CalvaVex.Environment.Management.Region;
 
     public sealed class AzureClient : IAzureClient
     {
@@ -484,7 +483,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Azure
             // Every call builds a new authenticated client with basic HTTP logging, using the
             // shared service principal credentials.
             return Microsoft.Azure.Management.Fluent.Azure.Configure()
-                .WithLogLevel(Level.BASIC)
+                .WithLogLevel(Level.Basic)
                 .Authenticate(credentials);
         }
 

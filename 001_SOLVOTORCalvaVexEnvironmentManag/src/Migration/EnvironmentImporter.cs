@@ -1,8 +1,8 @@
 /*
  * Imports an environment from a drop zone into a tenant's environment by handing the source,
  * destination, options and locators to a new Import and running it once. When no options are
- * given, it transfers thumbnails, all cache data and all private data except history, and runs
- * additional cleaning.
+ * given, it takes TransferOptions' defaults: a service-side copy of all cache data and all private
+ * data except history, keeping the admin credentials.
  */
 using System;
 using System.Threading.Tasks;
@@ -33,11 +33,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Migration
             ArgumentValidation.ThrowIfNull(nameof(source), source);
             ArgumentValidation.ThrowIfNull(nameof(destination), destination);
 
-            transferOptions ??= new TransferOptions(
-                includeThumbnails: true,
-                CacheDataTransferStrategy.All,
-                privateDataTransferStrategy: PrivateDataTransferStrategy.AllExceptHistory,
-                additionalCleaning: true);
+            transferOptions ??= new TransferOptions();
 
             // A new Import is built for every call, so no state carries over between imports;
             // dryRun and log are passed through unchanged.

@@ -80,14 +80,14 @@ internal sealed class Import
         IPostgresLocator postgresLocator,
         ILoggerFactory loggerFactory)
     {
-        this.dropzoneEnvironment = dropzoneEnvironment.ValidatedNotNull();
-        this.saasEnvironment = saasEnvironment.ValidatedNotNull();
-        this.transferOptions = transferOptions.ValidatedNotNull();
+        this.dropzoneEnvironment = dropzoneEnvironment.ValidatedNotNull(nameof(dropzoneEnvironment));
+        this.saasEnvironment = saasEnvironment.ValidatedNotNull(nameof(saasEnvironment));
+        this.transferOptions = transferOptions.ValidatedNotNull(nameof(transferOptions));
         this.log = log;
         this.dryRun = dryRun;
         this.dataLocator = dataLocator;
         this.loggerFactory = loggerFactory;
-        this.postgresLocator = postgresLocator.ValidatedNotNull();
+        this.postgresLocator = postgresLocator.ValidatedNotNull(nameof(postgresLocator));
     }
 
     private bool RetainAdminCredentials => transferOptions.RetainAdminCredentials;
@@ -323,12 +323,12 @@ internal sealed class Import
     }
 
     /// <summary>
-    /// Deletes the whole destination directory tree in batches of 50 before clearing the
+    /// Deletes the whole destination directory tree, up to 50 deletions at once, before clearing the
     /// environment's DB rows; both steps receive or check dryRun.
     /// </summary>
     private async Task CleanDestinationAsync()
     {
-        await CloudFileDeleter.DeleteDirectoryAsync(Destination, log: log, dryRun: dryRun, recursive: true, batchSize: 50);
+        await CloudFileDeleter.DeleteDirectoryAsync(Destination, log: log, dryRun: dryRun, maxParallelTasks: 50);
 
         await CleanDatabaseAsync();
     }
@@ -364,7 +364,7 @@ internal sealed class Import
         {
             if (Destination.GetDirectoryReference($"{cacheDataDirectory}/Assets/{brokenInfoAssetsId}/Previews").Exists())
             {
-                await CloudFileDeleter.DeleteDirectoryAsync(Destination.GetDirectoryReference($"{cacheDataDirectory}/Assets/{brokenInfoAssetsId}/Previews"), log: log, dryRun: dryRun, recursive: true, batchSize: 50);
+                await CloudFileDeleter.DeleteDirectoryAsync(Destination.GetDirectoryReference($"{cacheDataDirectory}/Assets/{brokenInfoAssetsId}/Previews"), log: log, dryRun: dryRun, maxParallelTasks: 50);
                 Log($"Deleted CacheData previews folder for broken assets info for environment '{saasEnvironment.EnvironmentName}' and assetId {brokenInfoAssetsId}.");
             }
         }
@@ -376,13 +376,13 @@ internal sealed class Import
     {
         Log("Locking destination environment...");
         // dryRun is passed on to the helper along with the lock state.
-        await PublisherXmlHelper.SetEnvironmentLockAsync(Destination, isLocked: true, dryRun);
+        await PublisherXmlHelper.SetEnvironmentLockAsync(Destination, lockEnvironment: true, dryRun);
     }
 
     private async Task UnlockDestinationAsync()
     {
         Log("Unlocking destination environment...");
-        await PublisherXmlHelper.SetEnvironmentLockAsync(Destination, isLocked: false, dryRun);
+        await PublisherXmlHelper.SetEnvironmentLockAsync(Destination, lockEnvironment: false, dryRun);
     }
 
     /// <summary>

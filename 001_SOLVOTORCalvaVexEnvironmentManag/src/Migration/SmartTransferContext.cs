@@ -12,7 +12,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Migration;
 public sealed record DropzoneEnvironment(
     string StorageAccountName,
     string ContainerName,
-    string EnvironmentName)
+    string? EnvironmentName = null)
 {
     public override string ToString() => Path.Combine(StorageAccountName, ContainerName, EnvironmentName ?? string.Empty);
 }

@@ -142,12 +142,12 @@ public sealed class CreateEnvironmentCommandHandler : ICommandHandler<CreateEnvi
         // DNS record properties, so this call must come before the DNS step.
         var myCpSubscription = await _myCpClient.GetSubscriptionAsync(command.SubscriptionGuid);
         var deploymentNotes = ComposeDeploymentNotes(environmentName, tenant);
-        // Use case and sector are fixed for every environment created here. On a dry run without a
+        // On a dry run without a
         // DeploymentGuid the returned value is a random GUID, which then flows into the dropzone
         // call and the result.
         var deploymentGuid = await GetOrCreateMyCpDeploymentGuidAsync(command.SubscriptionGuid, command.DeploymentGuid,
-                                                                      environment, deploymentNotes, useCase: DeploymentUseCase.PublisherAndGraphics,
-                                                                      sector: DeploymentSector.Marketing, dryRun: command.DryRun);
+                                                                      environment, deploymentNotes, useCase: command.UseCase,
+                                                                      sector: command.Sector, dryRun: command.DryRun);
         sendMessage($"Updated MyCP. Deployment GUID: {deploymentGuid}");
         sendMessage($"Subscription: {myCpSubscription.SubscriptionType} - {myCpSubscription.CustomerName}");
 

@@ -366,7 +366,7 @@ internal abstract class BaseMigrator<TResource> : IMigrator
                 ParentPath = parentPath,
                 RelativePath = relativePath,
                 TreeDepth = ResourceParser.GetTreeDepth(relativePath),
-                Type = ResourceType.File,
+                Type = (int)ResourceType.File,
                 DataFile = dataFile,
                 DatafileRelativeIndex = datafileAbsoluteIndex
             };
@@ -591,7 +591,7 @@ internal abstract class BaseMigrator<TResource> : IMigrator
                 ParentPath = ResourceParser.GetParentPath(folderInfo.RelativePath),
                 RelativePath = folderInfo.RelativePath,
                 TreeDepth = ResourceParser.GetTreeDepth(folderInfo.RelativePath),
-                Type = ResourceType.Folder
+                Type = (int)ResourceType.Folder
             });
 
         // Folder rows skip duplicate removal and info-file lookup, and go straight to the same
