@@ -111,9 +111,10 @@ internal sealed class CpoFolderExporter(ILogger logger, IShareClient shareClient
 					}
 				}
 			}
-			catch (global::Azure.RequestFailedException)
+			catch (Exception e) when (e is global::Azure.RequestFailedException or DirectoryNotFoundException)
 			{
-				// If something failed, continue with the next folder
+				// If something failed (a missing folder of a share or of a local source), continue
+				// with the next folder
 				continue;
 			}
 		}
