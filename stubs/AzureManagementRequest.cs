@@ -4,6 +4,7 @@
  * wraps the answer as an AzureOperationResponse. A non-success status is handed back, not thrown,
  * with the body left unread for the caller.
  */
+using System.Collections;
 using System.Text;
 using Microsoft.Rest;
 using Microsoft.Rest.Azure;
@@ -43,4 +44,31 @@ internal static class AzureManagementRequest
             result.Body = JsonConvert.DeserializeObject<T>(await sent.Response.Content.ReadAsStringAsync(cancellationToken), Settings)!;
         return result;
     }
+
+    /// <summary>
+    /// A list answer: its "value" array (and nextLink) read into a page.
+    /// </summary>
+    public static async Task<AzureOperationResponse<IPage<T>>> SendPageAsync<T>(HttpClient httpClient, ServiceClientCredentials credentials,
+        HttpMethod method, string path, string apiVersion, CancellationToken cancellationToken)
+    {
+        var page = await SendAsync<Page<T>>(httpClient, credentials, method, path, apiVersion, null, cancellationToken);
+        return new AzureOperationResponse<IPage<T>> { Request = page.Request, Response = page.Response, Body = page.Body };
+    }
+}
+
+/// <summary>
+/// One page of a list answer: the items of its "value" array and the link to the next page.
+/// </summary>
+[JsonObject]
+internal sealed class Page<T> : IPage<T>
+{
+    [JsonProperty("nextLink")]
+    public string? NextPageLink { get; set; }
+
+    [JsonProperty("value")]
+    public List<T> Items { get; set; } = new();
+
+    public IEnumerator<T> GetEnumerator() => Items.GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

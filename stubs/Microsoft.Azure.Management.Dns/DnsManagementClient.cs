@@ -34,6 +34,9 @@ public class DnsManagementClient : ServiceClient<DnsManagementClient>
 
     internal Task<AzureOperationResponse<T>> SendAsync<T>(HttpMethod method, string path, object? body = null) =>
         AzureManagementRequest.SendAsync<T>(HttpClient, Credentials, method, path, ApiVersion, body, CancellationToken.None);
+
+    internal Task<AzureOperationResponse<IPage<T>>> ListAsync<T>(string path) =>
+        AzureManagementRequest.SendPageAsync<T>(HttpClient, Credentials, HttpMethod.Get, path, ApiVersion, CancellationToken.None);
 }
 
 public class ZonesOperations
@@ -43,7 +46,7 @@ public class ZonesOperations
     internal ZonesOperations(DnsManagementClient client) => _client = client;
 
     public Task<AzureOperationResponse<IPage<Zone>>> ListWithHttpMessagesAsync() =>
-        _client.SendAsync<IPage<Zone>>(HttpMethod.Get, $"subscriptions/{_client.SubscriptionId}/providers/Microsoft.Network/dnszones");
+        _client.ListAsync<Zone>($"subscriptions/{_client.SubscriptionId}/providers/Microsoft.Network/dnszones");
 }
 
 public class RecordSetsOperations
@@ -53,7 +56,7 @@ public class RecordSetsOperations
     internal RecordSetsOperations(DnsManagementClient client) => _client = client;
 
     public Task<AzureOperationResponse<IPage<RecordSet>>> ListByDnsZoneWithHttpMessagesAsync(string resourceGroupName, string zoneName) =>
-        _client.SendAsync<IPage<RecordSet>>(HttpMethod.Get, _client.ZonePath(resourceGroupName, zoneName) + "/recordsets");
+        _client.ListAsync<RecordSet>(_client.ZonePath(resourceGroupName, zoneName) + "/recordsets");
 
     public Task<AzureOperationResponse<RecordSet>> CreateOrUpdateWithHttpMessagesAsync(string resourceGroupName, string zoneName,
         string relativeRecordSetName, RecordType recordType, RecordSet parameters) =>

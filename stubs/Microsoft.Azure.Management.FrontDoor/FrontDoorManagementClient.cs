@@ -38,6 +38,9 @@ public class FrontDoorManagementClient : ServiceClient<FrontDoorManagementClient
 
     internal Task<AzureOperationResponse<T>> SendAsync<T>(HttpMethod method, string path, object? body = null, string apiVersion = ApiVersion) =>
         AzureManagementRequest.SendAsync<T>(HttpClient, Credentials, method, path, apiVersion, body, CancellationToken.None);
+
+    internal Task<AzureOperationResponse<IPage<T>>> ListAsync<T>(string path, string apiVersion = ApiVersion) =>
+        AzureManagementRequest.SendPageAsync<T>(HttpClient, Credentials, HttpMethod.Get, path, apiVersion, CancellationToken.None);
 }
 
 public class FrontDoorsOperations
@@ -47,7 +50,7 @@ public class FrontDoorsOperations
     internal FrontDoorsOperations(FrontDoorManagementClient client) => _client = client;
 
     public Task<AzureOperationResponse<IPage<FrontDoorModel>>> ListWithHttpMessagesAsync() =>
-        _client.SendAsync<IPage<FrontDoorModel>>(HttpMethod.Get,
+        _client.ListAsync<FrontDoorModel>(
             $"subscriptions/{_client.SubscriptionId}/providers/Microsoft.Network/frontDoors");
 
     public Task<AzureOperationResponse<FrontDoorModel>> CreateOrUpdateWithHttpMessagesAsync(string resourceGroupName, string frontDoorName, FrontDoorModel frontDoorParameters) =>
@@ -65,7 +68,7 @@ public class PoliciesOperations
     internal PoliciesOperations(FrontDoorManagementClient client) => _client = client;
 
     public Task<AzureOperationResponse<IPage<WebApplicationFirewallPolicy>>> ListWithHttpMessagesAsync(string resourceGroupName) =>
-        _client.SendAsync<IPage<WebApplicationFirewallPolicy>>(HttpMethod.Get,
+        _client.ListAsync<WebApplicationFirewallPolicy>(
             $"subscriptions/{_client.SubscriptionId}/resourceGroups/{resourceGroupName}/providers/Microsoft.Network/FrontDoorWebApplicationFirewallPolicies",
             apiVersion: FrontDoorManagementClient.PolicyApiVersion);
 }
