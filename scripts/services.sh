@@ -1,9 +1,13 @@
 # Sourced by the project's scripts: starts and stops what the libraries need on this machine.
 # start_postgres: a throwaway cluster in a temporary folder on a loopback port, run as the postgres
 # user (initdb refuses root), with the database "environments" holding the library's schema. It
-# exports POSTGRES_CONNECTION_STRING. stop_services stops all that was started.
+# exports POSTGRES_CONNECTION_STRING. start_standin: stubs/CloudStandIn (built before), its CA's PEM in
+# a temporary folder; it exports STANDIN_CLIENT_ENV, the settings that point a client process at it
+# (to be given to that process alone, never to restore or build). stop_services stops all that was
+# started.
 
-SCHEMA_FILE="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)/001_SOLVOTORCalvaVexEnvironmentManag/src/DBToolkit/schema.sql"
+PROJECT_ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
+SCHEMA_FILE="$PROJECT_ROOT/001_SOLVOTORCalvaVexEnvironmentManag/src/DBToolkit/schema.sql"
 
 start_postgres() {
     if ! ls /usr/lib/postgresql/*/bin/initdb >/dev/null 2>&1; then
@@ -22,7 +26,27 @@ start_postgres() {
     export POSTGRES_CONNECTION_STRING="Host=127.0.0.1;Port=$PG_PORT;Username=postgres;Database=environments"
 }
 
+start_standin() {
+    STANDIN_DIR=$(mktemp -d /tmp/solvotor-standin.XXXXXX)
+    local proxy_port=${STANDIN_PROXY_PORT:-18080} https_port=${STANDIN_HTTPS_PORT:-18443}
+    STANDIN_PROXY_PORT=$proxy_port STANDIN_HTTPS_PORT=$https_port STANDIN_CA_FILE="$STANDIN_DIR/ca.pem" \
+        dotnet "$PROJECT_ROOT/stubs/CloudStandIn/bin/Debug/net10.0/CloudStandIn.dll" >"$STANDIN_DIR/log" 2>&1 &
+    STANDIN_PID=$!
+    for _ in $(seq 1 100); do
+        if [ -s "$STANDIN_DIR/ca.pem" ] && (exec 3<>"/dev/tcp/127.0.0.1/$https_port") 2>/dev/null; then break; fi
+        kill -0 "$STANDIN_PID" 2>/dev/null || { cat "$STANDIN_DIR/log"; return 1; }
+        sleep 0.2
+    done
+    STANDIN_CLIENT_ENV=(HTTPS_PROXY="http://127.0.0.1:$proxy_port" NO_PROXY="localhost,127.0.0.1" SSL_CERT_FILE="$STANDIN_DIR/ca.pem")
+}
+
 stop_services() {
+    if [ -n "${STANDIN_PID:-}" ]; then
+        kill "$STANDIN_PID" 2>/dev/null && wait "$STANDIN_PID" 2>/dev/null
+        echo "== stand-in log (requests it had no route for are marked 'No route')"
+        grep -A1 -E "warn|fail" "$STANDIN_DIR/log" | head -n 40 || true
+        rm -rf "$STANDIN_DIR"
+    fi
     if [ -n "${PG_DIR:-}" ] && [ -d "$PG_DIR/data" ]; then
         as_postgres "$PG_BIN/pg_ctl" -D "$PG_DIR/data" -m fast -w stop >/dev/null || true
         rm -rf "$PG_DIR"
