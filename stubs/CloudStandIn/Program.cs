@@ -1,6 +1,6 @@
 /*
  * The cloud stand-in: one process that stands in for the outside servers the libraries call over
- * HTTPS (Azure sign-in, Resource Manager, Key Vault; later steps add the others). Clients reach it
+ * HTTPS (Azure sign-in, Resource Manager, Key Vault, the MyCP portal; later steps add the others). Clients reach it
  * without a change to their code: HTTPS_PROXY points at the CONNECT proxy on STANDIN_PROXY_PORT,
  * which pipes each tunnel to the HTTPS port (STANDIN_HTTPS_PORT); there a certificate for the
  * asked host name is made, signed by a CA whose PEM is written to STANDIN_CA_FILE (the clients'
@@ -23,6 +23,7 @@ builder.Services.AddHostedService(services => new ProxyService(proxyPort, httpsP
 var app = builder.Build();
 AzureSignIn.Map(app, state);
 KeyVault.Map(app, state);
+MyCp.Map(app, state);
 ResourceManager.Map(app, state);
 app.MapFallback((HttpContext context, ILogger<State> logger) =>
 {
