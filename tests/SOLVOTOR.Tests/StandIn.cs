@@ -4,6 +4,7 @@
  * the proxy and CA settings that scripts/test.sh gives it.
  */
 using SOLVOTOR.CalvaVex.Environment.Management.Azure;
+using SOLVOTOR.MyCP.SDK;
 
 namespace SOLVOTOR.Tests;
 
@@ -15,4 +16,19 @@ internal static class StandIn
         ClientId = "environment-management",
         ClientSecret = "stand-in-client-secret",
     };
+
+    /// <summary>
+    /// The portal user of the seed; the base URL is MyCpOptions' default.
+    /// </summary>
+    public static MyCpOptions MyCpOptions => new()
+    {
+        Username = "automation@solvotor.example",
+        Password = "stand-in-password",
+    };
+
+    public static readonly Guid AcmeSubscription = Guid.Parse("5ab1c0de-0000-4000-8000-000000000001");
+    public static readonly Guid GlobexSubscription = Guid.Parse("5ab1c0de-0000-4000-8000-000000000002");
+    public static readonly Guid AcmeProductionDeployment = Guid.Parse("de910e00-0000-4000-8000-000000000001");
+    public static readonly Guid AcmeSandboxDeployment = Guid.Parse("de910e00-0000-4000-8000-000000000002");
+    public static readonly Guid AcmeLicense = Guid.Parse("11ce0000-0000-4000-8000-000000000001");
 }
