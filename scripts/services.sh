@@ -29,7 +29,7 @@ start_postgres() {
 start_standin() {
     STANDIN_DIR=$(mktemp -d /tmp/solvotor-standin.XXXXXX)
     local proxy_port=${STANDIN_PROXY_PORT:-18080} https_port=${STANDIN_HTTPS_PORT:-18443}
-    STANDIN_PROXY_PORT=$proxy_port STANDIN_HTTPS_PORT=$https_port STANDIN_CA_FILE="$STANDIN_DIR/ca.pem" \
+    STANDIN_PROXY_PORT=$proxy_port STANDIN_HTTPS_PORT=$https_port STANDIN_CA_FILE="$STANDIN_DIR/ca.pem" STANDIN_DATA_DIR="$STANDIN_DIR/data" \
         dotnet "$PROJECT_ROOT/stubs/CloudStandIn/bin/Debug/net10.0/CloudStandIn.dll" >"$STANDIN_DIR/log" 2>&1 &
     STANDIN_PID=$!
     for _ in $(seq 1 100); do

@@ -1,11 +1,12 @@
 /*
  * The cloud stand-in: one process that stands in for the outside servers the libraries call over
- * HTTPS (Azure sign-in, Resource Manager, Key Vault, the MyCP portal; later steps add the others). Clients reach it
- * without a change to their code: HTTPS_PROXY points at the CONNECT proxy on STANDIN_PROXY_PORT,
- * which pipes each tunnel to the HTTPS port (STANDIN_HTTPS_PORT); there a certificate for the
- * asked host name is made, signed by a CA whose PEM is written to STANDIN_CA_FILE (the clients'
- * SSL_CERT_FILE). Requests are routed by Host; one that no route answers is logged and answered
- * 404. State is seeded from STANDIN_SEED (default: seed.json beside the program).
+ * HTTPS (Azure sign-in, Resource Manager, Key Vault, blob and file storage, the MyCP portal).
+ * Clients reach it without a change to their code: HTTPS_PROXY points at the CONNECT proxy on
+ * STANDIN_PROXY_PORT, which pipes each tunnel to the HTTPS port (STANDIN_HTTPS_PORT); there a
+ * certificate for the asked host name is made, signed by a CA whose PEM is written to
+ * STANDIN_CA_FILE (the clients' SSL_CERT_FILE). Requests are routed by Host; one that no route
+ * answers is logged and answered 404. State is seeded from STANDIN_SEED (default: seed.json beside
+ * the program); storage contents are kept in STANDIN_DATA_DIR (default: a new temporary folder).
  */
 using CloudStandIn;
 
@@ -13,6 +14,7 @@ var proxyPort = int.Parse(Setting("STANDIN_PROXY_PORT", "18080"));
 var httpsPort = int.Parse(Setting("STANDIN_HTTPS_PORT", "18443"));
 var tls = new Tls(Setting("STANDIN_CA_FILE", Path.Combine(Path.GetTempPath(), "cloud-stand-in-ca.pem")));
 var state = new State(Setting("STANDIN_SEED", Path.Combine(AppContext.BaseDirectory, "seed.json")));
+var storage = new Storage(Setting("STANDIN_DATA_DIR", Directory.CreateTempSubdirectory("cloud-stand-in-").FullName));
 
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
@@ -24,6 +26,7 @@ var app = builder.Build();
 AzureSignIn.Map(app, state);
 KeyVault.Map(app, state);
 MyCp.Map(app, state);
+storage.Map(app);
 ResourceManager.Map(app, state);
 app.MapFallback((HttpContext context, ILogger<State> logger) =>
 {
