@@ -184,7 +184,7 @@ internal sealed class Import
     /// <summary>
     /// Replaces the drop zone marker blob '&lt;environment&gt;/MIGRATE' with an empty blob named
     /// MIGRATE_DONE_ plus the UTC time as yyyyMMddHHmmss; the old blob is deleted before the new
-    /// one is uploaded, and if no MIGRATE blob exists nothing is written.
+    /// one is uploaded, and if no MIGRATE blob exists, or in a dry run, nothing is written.
     /// </summary>
     private async Task RenameMigrateFileNameAsync()
     {
@@ -192,7 +192,7 @@ internal sealed class Import
         CloudBlockBlob sourceBlob = container.GetBlockBlobReference(ResolveBlob(RelativePathToMigrateFile));
         CloudBlockBlob targetBlob = container.GetBlockBlobReference(ResolveBlob($"MIGRATE_DONE_{DateTime.UtcNow:yyyyMMddHHmmss}"));
 
-        if (await sourceBlob.ExistsAsync())
+        if (!dryRun && await sourceBlob.ExistsAsync())
         {
             await sourceBlob.DeleteAsync();
             await targetBlob.UploadTextAsync(string.Empty);
