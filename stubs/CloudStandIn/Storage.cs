@@ -182,7 +182,7 @@ public sealed class Storage(string root)
                 new XElement("Properties",
                     new XElement("Creation-Time", properties.LastModified.ToString("R")),
                     new XElement("Last-Modified", properties.LastModified.ToString("R")),
-                    new XElement("Etag", properties.ETag),
+                    new XElement("Etag", properties.ETag.Trim('"')),
                     new XElement("Content-Length", new FileInfo(Path.Combine(containerDir, Uri.EscapeDataString(name))).Length),
                     new XElement("Content-Type", properties.ContentType ?? "application/octet-stream"),
                     new XElement("Content-MD5", properties.ContentMd5 ?? ""),
