@@ -465,6 +465,45 @@ public sealed class Storage(string root)
 
     #endregion
 
+    #region For the other stand-ins
+
+    /// <summary>
+    /// The text of a file of a share, or null when there is none.
+    /// </summary>
+    public string? ReadFile(string account, string share, string path)
+    {
+        lock (_lock)
+        {
+            var file = Resolve(Path.Combine(root, "file", account, share), path.Split('/'));
+            return File.Exists(file) ? File.ReadAllText(file) : null;
+        }
+    }
+
+    /// <summary>
+    /// Writes a file of a share, with the directories it needs.
+    /// </summary>
+    public void WriteFile(string account, string share, string path, string text)
+    {
+        lock (_lock)
+        {
+            var file = Resolve(Path.Combine(root, "file", account, share), path.Split('/'));
+            Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+            File.WriteAllText(file, text);
+        }
+    }
+
+    public void DeleteDirectory(string account, string share, string path)
+    {
+        lock (_lock)
+        {
+            var directory = Resolve(Path.Combine(root, "file", account, share), path.Split('/'));
+            if (Directory.Exists(directory))
+                Directory.Delete(directory, true);
+        }
+    }
+
+    #endregion
+
     #region Shared
 
     private Properties PropertiesOf(string key) => _properties.GetOrAdd(key, _ => new Properties());
