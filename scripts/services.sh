@@ -28,8 +28,17 @@ start_postgres() {
 
 start_standin() {
     STANDIN_DIR=$(mktemp -d /tmp/solvotor-standin.XXXXXX)
+    # AzCopy for the stand-in's download address: the npm package holds an x86-64 build only.
+    local azcopy=""
+    if [ "$(uname -m)" = x86_64 ]; then
+        npm install --silent --no-save --no-audit --no-fund --prefix "$STANDIN_DIR/azcopy" @azure-tools/azcopy-linux@10.32.2 >/dev/null
+        azcopy="$STANDIN_DIR/azcopy/node_modules/@azure-tools/azcopy-linux/dist/bin/azcopy_linux_amd64"
+        if ! ldconfig -p | grep -q libsecret-1.so.0; then
+            apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq libsecret-1-0 >/dev/null
+        fi
+    fi
     local proxy_port=${STANDIN_PROXY_PORT:-18080} https_port=${STANDIN_HTTPS_PORT:-18443}
-    STANDIN_PROXY_PORT=$proxy_port STANDIN_HTTPS_PORT=$https_port STANDIN_CA_FILE="$STANDIN_DIR/ca.pem" STANDIN_DATA_DIR="$STANDIN_DIR/data" \
+    STANDIN_PROXY_PORT=$proxy_port STANDIN_HTTPS_PORT=$https_port STANDIN_CA_FILE="$STANDIN_DIR/ca.pem" STANDIN_DATA_DIR="$STANDIN_DIR/data" STANDIN_AZCOPY="$azcopy" \
         dotnet "$PROJECT_ROOT/stubs/CloudStandIn/bin/Debug/net10.0/CloudStandIn.dll" >"$STANDIN_DIR/log" 2>&1 &
     STANDIN_PID=$!
     for _ in $(seq 1 100); do
@@ -37,7 +46,8 @@ start_standin() {
         kill -0 "$STANDIN_PID" 2>/dev/null || { cat "$STANDIN_DIR/log"; return 1; }
         sleep 0.2
     done
-    STANDIN_CLIENT_ENV=(HTTPS_PROXY="http://127.0.0.1:$proxy_port" NO_PROXY="localhost,127.0.0.1" SSL_CERT_FILE="$STANDIN_DIR/ca.pem")
+    STANDIN_CLIENT_ENV=(HTTPS_PROXY="http://127.0.0.1:$proxy_port" NO_PROXY="localhost,127.0.0.1" SSL_CERT_FILE="$STANDIN_DIR/ca.pem"
+        AZCOPY_LOG_LOCATION="$STANDIN_DIR/azcopy-logs" AZCOPY_JOB_PLAN_LOCATION="$STANDIN_DIR/azcopy-plans")
 }
 
 stop_services() {

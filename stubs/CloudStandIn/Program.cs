@@ -1,7 +1,7 @@
 /*
  * The cloud stand-in: one process that stands in for the outside servers the libraries call over
  * HTTPS (Azure sign-in, Resource Manager, Key Vault, blob and file storage, the MyCP portal, the
- * Publisher servers).
+ * Publisher servers, the platform's device sign-in and dropzone link, AzCopy's download).
  * Clients reach it without a change to their code: HTTPS_PROXY points at the CONNECT proxy on
  * STANDIN_PROXY_PORT, which pipes each tunnel to the HTTPS port (STANDIN_HTTPS_PORT); there a
  * certificate for the asked host name is made, signed by a CA whose PEM is written to
@@ -29,6 +29,7 @@ KeyVault.Map(app, state);
 MyCp.Map(app, state);
 storage.Map(app);
 Publisher.Map(app, state, storage);
+Platform.Map(app, state, storage);
 ResourceManager.Map(app, state);
 app.MapFallback((HttpContext context, ILogger<State> logger) =>
 {

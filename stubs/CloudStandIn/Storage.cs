@@ -467,6 +467,8 @@ public sealed class Storage(string root)
 
     #region For the other stand-ins
 
+    public bool ContainerExists(string account, string container) => Directory.Exists(Path.Combine(root, "blob", account, container));
+
     /// <summary>
     /// The text of a file of a share, or null when there is none.
     /// </summary>
