@@ -6,7 +6,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/services.sh
 
-dotnet build SOLVOTOR.slnx --nologo -v quiet
+dotnet build SOLVOTOR.slnx --nologo -v quiet -clp:ErrorsOnly
 
 trap stop_services EXIT
 start_postgres
