@@ -83,12 +83,7 @@ public sealed class Storage(string root)
         else if (!File.Exists(file))
             await ErrorAsync(context, 404, "BlobNotFound");
         else if (HttpMethods.IsDelete(request.Method))
-        {
-            lock (_lock)
-                File.Delete(file);
-            _properties.TryRemove(key, out _);
-            context.Response.StatusCode = 202;
-        }
+            DeleteFile(context, file, key);
         else
             await ReadAsync(context, file, PropertiesOf(key), "x-ms-blob-type", "BlockBlob");
     }
@@ -237,12 +232,7 @@ public sealed class Storage(string root)
         else if (!File.Exists(fullPath))
             await ErrorAsync(context, 404, parentExists ? "ResourceNotFound" : "ParentNotFound");
         else if (HttpMethods.IsDelete(request.Method))
-        {
-            lock (_lock)
-                File.Delete(fullPath);
-            _properties.TryRemove(key, out _);
-            context.Response.StatusCode = 202;
-        }
+            DeleteFile(context, fullPath, key);
         else
             await ReadAsync(context, fullPath, PropertiesOf(key), "x-ms-type", "File");
     }
@@ -509,6 +499,14 @@ public sealed class Storage(string root)
     #region Shared
 
     private Properties PropertiesOf(string key) => _properties.GetOrAdd(key, _ => new Properties());
+
+    private void DeleteFile(HttpContext context, string file, string key)
+    {
+        lock (_lock)
+            File.Delete(file);
+        _properties.TryRemove(key, out _);
+        context.Response.StatusCode = 202;
+    }
 
     /// <summary>
     /// Answers GET (whole or a range) and HEAD of a blob or file.
