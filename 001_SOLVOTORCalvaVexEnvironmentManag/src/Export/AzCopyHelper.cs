@@ -18,10 +18,11 @@ internal static class AzCopyHelper
 {
 	internal static async Task<string> PrepareAzCopyExecutableAsync(IConsole console)
 	{
-		var (downloadUrl, executableName) =
-			RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ("https://aka.ms/downloadazcopy-v10-windows", "azcopy.exe") :
-			RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? ("https://aka.ms/downloadazcopy-v10-mac", "azcopy") :
-			("https://aka.ms/downloadazcopy-v10-linux", "azcopy");
+		// The Linux release is a .tar.gz, the others are .zip archives.
+		var (downloadUrl, executableName, isTarGz) =
+			RuntimeInformation.IsOSPlatform(OSPlatform.Windows) ? ("https://aka.ms/downloadazcopy-v10-windows", "azcopy.exe", false) :
+			RuntimeInformation.IsOSPlatform(OSPlatform.OSX) ? ("https://aka.ms/downloadazcopy-v10-mac", "azcopy", false) :
+			("https://aka.ms/downloadazcopy-v10-linux", "azcopy", true);
 
 		var directory = Directory.CreateTempSubdirectory("azcopy-");
 		try
@@ -30,8 +31,7 @@ internal static class AzCopyHelper
 			using var httpClient = new HttpClient();
 			await using (var archive = await httpClient.GetStreamAsync(downloadUrl).ConfigureAwait(false))
 			{
-				// The Linux release is a .tar.gz, the others are .zip archives.
-				if (executableName == "azcopy" && !RuntimeInformation.IsOSPlatform(OSPlatform.OSX))
+				if (isTarGz)
 				{
 					await using var gzip = new GZipStream(archive, CompressionMode.Decompress);
 					await TarFile.ExtractToDirectoryAsync(gzip, directory.FullName, true).ConfigureAwait(false);

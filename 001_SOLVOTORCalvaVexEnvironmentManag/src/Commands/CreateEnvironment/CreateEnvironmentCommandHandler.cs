@@ -142,9 +142,8 @@ public sealed class CreateEnvironmentCommandHandler : ICommandHandler<CreateEnvi
         // DNS record properties, so this call must come before the DNS step.
         var myCpSubscription = await _myCpClient.GetSubscriptionAsync(command.SubscriptionGuid);
         var deploymentNotes = ComposeDeploymentNotes(environmentName, tenant);
-        // On a dry run without a
-        // DeploymentGuid the returned value is a random GUID, which then flows into the dropzone
-        // call and the result.
+        // On a dry run without a DeploymentGuid the returned value is a random GUID, which then
+        // flows into the dropzone call and the result.
         var deploymentGuid = await GetOrCreateMyCpDeploymentGuidAsync(command.SubscriptionGuid, command.DeploymentGuid,
                                                                       environment, deploymentNotes, useCase: command.UseCase,
                                                                       sector: command.Sector, dryRun: command.DryRun);
