@@ -15,7 +15,8 @@ var proxyPort = int.Parse(Setting("STANDIN_PROXY_PORT", "18080"));
 var httpsPort = int.Parse(Setting("STANDIN_HTTPS_PORT", "18443"));
 var tls = new Tls(Setting("STANDIN_CA_FILE", Path.Combine(Path.GetTempPath(), "cloud-stand-in-ca.pem")));
 var state = new State(Setting("STANDIN_SEED", Path.Combine(AppContext.BaseDirectory, "seed.json")));
-var storage = new Storage(Setting("STANDIN_DATA_DIR", Directory.CreateTempSubdirectory("cloud-stand-in-").FullName));
+var dataDir = Setting("STANDIN_DATA_DIR", "");
+var storage = new Storage(dataDir.Length > 0 ? dataDir : Directory.CreateTempSubdirectory("cloud-stand-in-").FullName);
 
 var builder = WebApplication.CreateSlimBuilder(args);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
