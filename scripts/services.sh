@@ -4,7 +4,8 @@
 # exports POSTGRES_CONNECTION_STRING. start_standin: stubs/CloudStandIn (built before), its CA's PEM in
 # a temporary folder; it exports STANDIN_CLIENT_ENV, the settings that point a client process at it
 # (to be given to that process alone, never to restore or build). stop_services stops all that was
-# started.
+# started; build_and_start builds the solution (with the process's own network settings), then starts
+# both and has them stopped when the calling script exits.
 
 PROJECT_ROOT="$(cd "$(dirname "${BASH_SOURCE[0]}")/.." && pwd)"
 SCHEMA_FILE="$PROJECT_ROOT/001_SOLVOTORCalvaVexEnvironmentManag/src/DBToolkit/schema.sql"
@@ -61,4 +62,11 @@ stop_services() {
         as_postgres "$PG_BIN/pg_ctl" -D "$PG_DIR/data" -m fast -w stop >/dev/null || true
         rm -rf "$PG_DIR"
     fi
+}
+
+build_and_start() {
+    dotnet build "$PROJECT_ROOT/SOLVOTOR.slnx" --nologo -v quiet -clp:ErrorsOnly
+    trap stop_services EXIT
+    start_postgres
+    start_standin
 }

@@ -8,11 +8,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/services.sh
 
-dotnet build SOLVOTOR.slnx --nologo -v quiet -clp:ErrorsOnly
-
-trap stop_services EXIT
-start_postgres
-start_standin
+build_and_start
 
 env "${STANDIN_CLIENT_ENV[@]}" \
     Azure__TenantId=7f3c2a10-5b4d-4e6f-9a8b-1c2d3e4f5a6b Azure__ClientId=environment-management Azure__ClientSecret=stand-in-client-secret \

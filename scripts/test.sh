@@ -6,10 +6,6 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 source scripts/services.sh
 
-dotnet build SOLVOTOR.slnx --nologo -v quiet -clp:ErrorsOnly
-
-trap stop_services EXIT
-start_postgres
-start_standin
+build_and_start
 
 env "${STANDIN_CLIENT_ENV[@]}" dotnet test SOLVOTOR.slnx --no-build --nologo --blame-hang-timeout 10m
