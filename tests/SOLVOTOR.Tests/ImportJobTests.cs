@@ -50,7 +50,13 @@ public class ImportJobTests
 
         var invalid = dropzone with { EnvironmentName = "no-such-folder" };
         await Assert.ThrowsAsync<ImportException>(() => _handler.ExecuteAsync(new ImportEnvironmentCommand { DeploymentGuid = deployment, DropzoneEnvironment = invalid, TransferOptions = options }));
+        // A row with broken info whose file exists, and a ghost row whose file does not: a dry run leaves both.
+        await InsertFileRowAsync("assets", environment, Guid.NewGuid(), "/old.png");
+        await ExecuteAsync("UPDATE assets SET info = 'half-written xmp' WHERE environment = $1", environment);
+        await InsertFileRowAsync("assets", environment, Guid.NewGuid(), "/vanished.png");
+        var before = await QueryAsync("SELECT uuid, path, info FROM assets WHERE environment = $1 ORDER BY path", environment);
         await _handler.ExecuteAsync(new ImportEnvironmentCommand { DeploymentGuid = deployment, DropzoneEnvironment = dropzone, TransferOptions = options, DryRun = true });
+        Assert.Equal(before, await QueryAsync("SELECT uuid, path, info FROM assets WHERE environment = $1 ORDER BY path", environment));
         Assert.Equal(new[] { "Resources/Assets/old.png", "Resources/Users/data.xml", "config/environment_settings.xml" }, ListFiles(destination));
         Assert.True(await container.GetBlockBlobReference("source-env/MIGRATE").ExistsAsync());
 
@@ -88,6 +94,8 @@ public class ImportJobTests
         await InsertFileRowAsync("assets", source, _asset, "/img/a.png");
         var export = await new DatabaseCsvExporter(ConnectionString).ExportAsync(Directory.CreateTempSubdirectory().FullName, source);
         await container.GetBlockBlobReference("source-env/environment.cdb").UploadFromFileAsync(export);
+        await _handler.ExecuteAsync(new ImportEnvironmentCommand { DeploymentGuid = deployment, DropzoneEnvironment = dropzone, TransferOptions = new TransferOptions(ServiceSide: false), DryRun = true });
+        Assert.Equal(0, await CountAsync("assets", environment));
 
         await _handler.ExecuteAsync(new ImportEnvironmentCommand { DeploymentGuid = deployment, DropzoneEnvironment = dropzone, TransferOptions = new TransferOptions(ServiceSide: false) });
 

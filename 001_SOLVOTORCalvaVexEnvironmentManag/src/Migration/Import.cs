@@ -7,8 +7,8 @@
  * directories are copied one at a time through TransferManager with filters for private and cache
  * data, and the DB is loaded from either a CSV export or data.xml. Broken asset info and ghost
  * records are then cleaned, the environment unlocked, the drop zone's MIGRATE marker renamed, and
- * per-directory sizes and times logged. A dry run skips copies, the DB clean and the admin merge
- * but still calls every step.
+ * per-directory sizes and times logged. A dry run still calls every step, with its logs and local
+ * reports, but changes nothing in the share, the drop zone or the DB.
  */
 using System;
 using System.Collections.Generic;
@@ -46,7 +46,7 @@ internal sealed class Import
     private readonly IDataLocator dataLocator;
     private readonly DropzoneEnvironment dropzoneEnvironment;
     /// <summary>
-    /// When true, copies return zero results and the DB clean and admin merge are skipped; the flag
+    /// When true, copies return zero results and the DB writes and admin merge are skipped; the flag
     /// is also handed to the deleter, the lock helper and the data.xml importer.
     /// </summary>
     private readonly bool dryRun;
@@ -227,15 +227,15 @@ internal sealed class Import
         if (!string.IsNullOrEmpty(filePath))
         {
             var ghostRecordsCleaner = new GhostRecordsCleaner(DbConnectionString);
-            await ghostRecordsCleaner.Clean(filePath);
+            if (!dryRun) await ghostRecordsCleaner.Clean(filePath);
             Log($"Finished cleaning up of ghost records for the environment '{saasEnvironment.EnvironmentName}' in the DB");
         }
     }
 
     /// <summary>
     /// Works from the list of asset Guids the DB reports as having broken info: their copied
-    /// preview folders are deleted first, then the info field is nulled in the DB and a CSV of the
-    /// ids is written. An empty list skips all three.
+    /// preview folders are deleted first, then the info field is nulled in the DB (not in a dry
+    /// run) and a CSV of the ids is written. An empty list skips all three.
     /// </summary>
     private async Task CleanUpOfBrokenInfoForAssets()
     {
@@ -246,7 +246,7 @@ internal sealed class Import
             Log($"Cleaning up of broken info for assets for environment '{saasEnvironment.EnvironmentName}' from the DB...");
 
             await CleanDestinationCacheDataPreviewsFoldersForBrokenAssetsInfoAsync(hasAssetsInfoBrokenRecords);
-            await DBHelper.UpdateAssetsInfoFieldInDatabaseToNullAsync(saasEnvironment.EnvironmentName!, DbConnectionString, log);
+            if (!dryRun) await DBHelper.UpdateAssetsInfoFieldInDatabaseToNullAsync(saasEnvironment.EnvironmentName!, DbConnectionString, log);
             CSVHelper.CreateCSVFileOfBrokenAssetsId(hasAssetsInfoBrokenRecords, saasEnvironment.EnvironmentName!);
 
             Log($"Finished cleaning up of broken info for assets for environment '{saasEnvironment.EnvironmentName}' from the DB");
@@ -283,7 +283,7 @@ internal sealed class Import
         try
         {
             await DbExportBlob.DownloadToFileAsync(tempFile, FileMode.OpenOrCreate);
-            await dbImporter.ImportAsync(tempFile, saasEnvironment.EnvironmentName!);
+            if (!dryRun) await dbImporter.ImportAsync(tempFile, saasEnvironment.EnvironmentName!);
         }
         finally
         {
