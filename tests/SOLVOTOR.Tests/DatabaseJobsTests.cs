@@ -143,6 +143,7 @@ public class DatabaseJobsTests : IDisposable
 
         await importer.ExecuteAsync(ConnectionString, new LocalSource(root), errors, dryRun: true);
         Assert.Equal(0, await CountAsync("assets", environment));
+        errors.Delete();
 
         await importer.ExecuteAsync(ConnectionString, new LocalSource(root), errors, dryRun: false);
 
@@ -156,7 +157,8 @@ public class DatabaseJobsTests : IDisposable
         Assert.Equal(new object?[] { font, "Serif", "Bold" },
             Assert.Single(await QueryAsync("SELECT uuid, family, style FROM fonts WHERE environment = $1", environment)));
         var report = File.ReadAllText(errors.FullName);
-        Assert.Contains("Non-guid id", report);
+        // Reported by the assets migrator, and saved once although the two migrators after it save too.
+        Assert.Single(File.ReadLines(errors.FullName), line => line.Contains("Non-guid id"));
         Assert.Contains("Broken item at datafile", report);
         Assert.Contains("Duplication by id", report);
 

@@ -1,9 +1,10 @@
 /*
  * Collects import errors from concurrent callers and writes them to a CSV file in one go. Report
- * only adds to a thread-safe bag. Save writes everything gathered so far and appends to an
- * existing file without a second header row.
+ * only adds to a thread-safe bag. Save takes out and writes everything gathered since the last
+ * Save, appending to an existing file without a second header row.
  */
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -16,7 +17,7 @@ internal sealed class ErrorReporter
 {
     private readonly FileInfo file;
     /// <summary>
-    /// Save does not empty the bag, so calling it twice appends the same errors again.
+    /// Save takes the errors it writes out of the bag, so each error is written once.
     /// </summary>
     private readonly ConcurrentBag<ExportError> errors = new();
 
@@ -55,10 +56,12 @@ internal sealed class ErrorReporter
         }
 
         var csvWriter = new CsvWriter(stream, csvConfiguration);
-        // ConcurrentBag keeps no insertion order, so Reverse only flips whatever order the
-        // snapshot has. Columns follow ExportError's property order, where File comes before
-        // Resource, unlike in Report's arguments.
-        csvWriter.WriteRecords(errors.Reverse());
+        var saved = new List<ExportError>();
+        while (errors.TryTake(out var error)) saved.Add(error);
+        // ConcurrentBag keeps no insertion order, so Reverse only flips whatever order TryTake
+        // gave. Columns follow ExportError's property order, where File comes before Resource,
+        // unlike in Report's arguments.
+        csvWriter.WriteRecords(Enumerable.Reverse(saved));
         csvWriter.Dispose();
         stream.Dispose();
     }
