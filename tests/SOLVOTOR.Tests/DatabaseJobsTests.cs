@@ -158,7 +158,7 @@ public class DatabaseJobsTests : IDisposable
             Assert.Single(await QueryAsync("SELECT uuid, family, style FROM fonts WHERE environment = $1", environment)));
         var report = File.ReadAllText(errors.FullName);
         // Reported by the assets migrator, and saved once although the two migrators after it save too.
-        Assert.Single(File.ReadLines(errors.FullName), line => line.Contains("Non-guid id"));
+        Assert.Single(report.Split('\n'), line => line.Contains("Non-guid id"));
         Assert.Contains("Broken item at datafile", report);
         Assert.Contains("Duplication by id", report);
 
