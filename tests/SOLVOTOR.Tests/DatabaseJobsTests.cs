@@ -23,7 +23,9 @@ public class DatabaseJobsTests : IDisposable
     [Fact]
     public async Task CsvExportImportsBackUnderAnotherEnvironmentName()
     {
-        var source = NewEnvironmentName("Export");
+        var source = NewEnvironmentName("Export_");
+        // An environment that the name would match as a LIKE pattern is not exported.
+        await InsertFileRowAsync("assets", source.Replace('_', 'x'), Guid.NewGuid(), "/other.png");
         var asset = Guid.NewGuid();
         await ExecuteAsync(
             "INSERT INTO assets (uuid, environment, name, path, parent_path, tree_depth, type, timestamp_file_info_refreshed, file_size, is_legacy_record, resolution, info) " +
@@ -63,8 +65,9 @@ public class DatabaseJobsTests : IDisposable
     [Fact]
     public async Task CleanerRemovesOneEnvironmentInAnyCaseThenEverything()
     {
-        var cleaned = NewEnvironmentName("Clean");
-        var kept = NewEnvironmentName("Keep");
+        var cleaned = NewEnvironmentName("Clean_");
+        // An environment that the cleaned name would match as a LIKE pattern.
+        var kept = cleaned.Replace('_', 'x');
         foreach (var table in new[] { "assets", "fonts", "documents", "templates" })
         {
             await InsertFileRowAsync(table, cleaned, Guid.NewGuid(), "/x");
@@ -89,8 +92,11 @@ public class DatabaseJobsTests : IDisposable
     [Fact]
     public async Task GhostRecordsCleanerDeletesExactlyTheReportedRows()
     {
-        var environment = NewEnvironmentName("Ghost");
+        var environment = NewEnvironmentName("Ghost_");
         var ghosts = new[] { Guid.NewGuid(), Guid.NewGuid() };
+        // The same record in an environment that the name would match as a LIKE pattern stays.
+        var lookalike = environment.Replace('_', 'x');
+        await InsertFileRowAsync("assets", lookalike, ghosts[0], $"/{ghosts[0]}.png");
         var alive = Guid.NewGuid();
         foreach (var uuid in ghosts.Append(alive))
             await InsertFileRowAsync("assets", environment, uuid, $"/{uuid}.png");
@@ -111,6 +117,7 @@ public class DatabaseJobsTests : IDisposable
 
         Assert.Equal(new object?[] { alive }, Assert.Single(await QueryAsync("SELECT uuid FROM assets WHERE environment = $1", environment)));
         Assert.Equal(1, await CountAsync("documents", environment));
+        Assert.Equal(1, await CountAsync("assets", lookalike));
     }
 
     [Fact]

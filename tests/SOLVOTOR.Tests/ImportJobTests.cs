@@ -42,7 +42,7 @@ public class ImportJobTests
     [Fact]
     public async Task ImportCopiesTheDropzoneAndFillsTheDatabaseFromDataXml()
     {
-        const string environment = "cp-del-006";
+        const string environment = "cp_del_006";
         var deployment = Guid.Parse("de910e00-0000-4000-8000-000000000006");
         var destination = await PrepareDestinationAsync(environment);
         var (dropzone, container) = await PrepareDropzoneAsync(deployment);
@@ -59,6 +59,9 @@ public class ImportJobTests
         Assert.Equal(before, await QueryAsync("SELECT uuid, path, info FROM assets WHERE environment = $1 ORDER BY path", environment));
         Assert.Equal(new[] { "Resources/Assets/old.png", "Resources/Users/data.xml", "config/environment_settings.xml" }, ListFiles(destination));
         Assert.True(await container.GetBlockBlobReference("source-env/MIGRATE").ExistsAsync());
+        // Another environment that the name would match as a LIKE pattern keeps its row and info.
+        await InsertFileRowAsync("assets", "cpxdelx006", Guid.NewGuid(), "/old.png");
+        await ExecuteAsync("UPDATE assets SET info = 'half-written xmp' WHERE environment = 'cpxdelx006'");
 
         var result = await _handler.ExecuteAsync(new ImportEnvironmentCommand { DeploymentGuid = deployment, DropzoneEnvironment = dropzone, TransferOptions = options });
 
@@ -70,13 +73,14 @@ public class ImportJobTests
         }.Order(StringComparer.Ordinal), ListFiles(destination));
         var users = await destination.GetFileReference("Resources/Users/data.xml").DownloadTextAsync();
         Assert.Contains("name=\"importer\"", users);
-        Assert.Contains("name=\"cp-del-006\" password=\"kept\"", users);
+        Assert.Contains("name=\"cp_del_006\" password=\"kept\"", users);
         Assert.Contains("closed=\"False\"", await destination.GetFileReference("config/environment_settings.xml").DownloadTextAsync());
         var rows = await QueryAsync("SELECT uuid, type, info FROM assets WHERE environment = $1 ORDER BY type, path", environment);
         Assert.Equal(new object?[] { _brokenInfoAsset, 0, null }, rows[0]);
         Assert.Equal(new object?[] { _asset, 0, "Clipping path" }, rows[1]);
         Assert.Equal(new object?[] { 1 }, new[] { rows[2][1] });
         Assert.Equal(3, rows.Count);
+        Assert.Equal(new object?[] { "half-written xmp" }, Assert.Single(await QueryAsync("SELECT info FROM assets WHERE environment = 'cpxdelx006'")));
         Assert.False(await container.GetBlockBlobReference("source-env/MIGRATE").ExistsAsync());
         Assert.Single(container.ListBlobs("source-env/MIGRATE_DONE_", useFlatBlobListing: true));
         Assert.Contains(result.Log, line => line.Contains("Finished import at"));

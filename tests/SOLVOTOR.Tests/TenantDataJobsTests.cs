@@ -61,7 +61,9 @@ public class TenantDataJobsTests : IDisposable
     public async Task GhostRecordsDetectorReportsRowsWhoseFilesAreMissing()
     {
         var alpha = await _tenantFinder.GetTenantAsync("alpha");
-        var environment = NewEnvironmentName("cp-gho");
+        var environment = NewEnvironmentName("cp-gho_");
+        // A row of an environment that the name would match as a LIKE pattern is not reported.
+        await InsertFileRowAsync("assets", environment.Replace('_', 'x'), Guid.NewGuid(), "/img/other.png");
         var environmentDir = await _dataLocator.GetEnvironmentDirectoryAsync(new SaasEnvironment(alpha, environment));
         var present = Guid.NewGuid();
         var missing = Guid.NewGuid();

@@ -86,9 +86,9 @@ public sealed class Cleaner
 				continue;
 			}
 
-			// ILIKE compares case-insensitively, and the name is bound as the positional parameter
-			// $1 rather than inserted into the text.
-			await using var command = new NpgsqlCommand($"DELETE FROM {table} WHERE environment ILIKE $1", connection);
+			// lower() on both sides compares case-insensitively, with no pattern wildcards, and the
+			// name is bound as the positional parameter $1 rather than inserted into the text.
+			await using var command = new NpgsqlCommand($"DELETE FROM {table} WHERE lower(environment) = lower($1)", connection);
 			command.Parameters.Add(new NpgsqlParameter { Value = environmentName });
 			var deleted = await command.ExecuteNonQueryAsync();
 

@@ -23,10 +23,10 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Helpers
 
             await connection.OpenAsync();
 
-            // ILIKE matches the environment case-insensitively, so % or _ in the name act as
-            // wildcards. The filter skips info that is null or empty, and any info containing
+            // The environment is matched case-insensitively through lower(), so % or _ in the name
+            // match only themselves. The filter skips info that is null or empty, and any info containing
             // "Clipping" in any case. The name is bound as positional parameter $1.
-            await using (var command = new NpgsqlCommand(@"SELECT uuid FROM assets WHERE environment ILIKE $1 AND info is not null AND info !='' AND info not ILIKE '%Clipping%'", connection))
+            await using (var command = new NpgsqlCommand(@"SELECT uuid FROM assets WHERE lower(environment) = lower($1) AND info is not null AND info !='' AND info not ILIKE '%Clipping%'", connection))
             {
                 command.Parameters.Add(new NpgsqlParameter { Value = environmentName });
 
@@ -53,7 +53,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Helpers
 
             await connection.OpenAsync();
 
-            await using (var command = new NpgsqlCommand("UPDATE assets SET info = null WHERE environment ILIKE $1 AND info is not null AND info != '' AND info not ilike '%Clipping%'", connection))
+            await using (var command = new NpgsqlCommand("UPDATE assets SET info = null WHERE lower(environment) = lower($1) AND info is not null AND info != '' AND info not ilike '%Clipping%'", connection))
             {
                 command.Parameters.Add(new NpgsqlParameter { Value = environmentName });
 

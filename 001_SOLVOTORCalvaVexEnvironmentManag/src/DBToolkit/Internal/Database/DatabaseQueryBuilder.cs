@@ -2,8 +2,9 @@
  * Builds the PostgreSQL statements the toolkit runs, as plain strings. They cover selects filtered
  * by resource type or environment, schema lookups in information_schema, the newest applied
  * migration, a binary COPY for bulk loading and a parameterized delete. Table names are wrapped in
- * double quotes so mixed-case names keep their case. Environment values are inlined as
- * case-insensitive ILIKE patterns. No method holds state, so they can be called in any order.
+ * double quotes so mixed-case names keep their case. Environment values are inlined and compared
+ * case-insensitively through lower(), not as patterns. No method holds state, so they can be called
+ * in any order.
  */
 namespace SOLVOTOR.CalvaVex.Environment.Management.DBToolkit.Internal.Database
 {
@@ -17,14 +18,14 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.DBToolkit.Internal.Database
         public static string SelectResourcesFromTableWhereEnvironment(string table, string environment)
         {
             // Doubling each single quote keeps the environment value inside the SQL string
-            // literal; ILIKE compares without case, and any % or _ in the value acts as a
-            // wildcard.
-            return $@"SELECT * FROM ""{table}"" WHERE ""type"" = 0 AND ""environment"" ILIKE '{environment?.Replace("'", "''")}';";
+            // literal; lower() compares without case, and % or _ in the value match only
+            // themselves.
+            return $@"SELECT * FROM ""{table}"" WHERE ""type"" = 0 AND lower(""environment"") = lower('{environment?.Replace("'", "''")}');";
         }
 
         public static string SelectAllFromTableWhereEnvironment(string table, string environment)
         {
-            return $@"SELECT * FROM ""{table}"" WHERE ""environment"" ILIKE '{environment?.Replace("'", "''")}';";
+            return $@"SELECT * FROM ""{table}"" WHERE lower(""environment"") = lower('{environment?.Replace("'", "''")}');";
         }
 
         // https://dba.stackexchange.com/questions/166170/check-if-table-exists-within-a-postgres-function
@@ -60,7 +61,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.DBToolkit.Internal.Database
         {
             // $1 and $2 are positional parameters bound by the caller; $2 is cast to uuid so a
             // text value can be passed.
-            return $@"DELETE FROM ""{table}"" WHERE ""environment"" ILIKE $1 AND ""uuid"" = $2::uuid;";
+            return $@"DELETE FROM ""{table}"" WHERE lower(""environment"") = lower($1) AND ""uuid"" = $2::uuid;";
         }
     }
 }
