@@ -58,11 +58,12 @@ internal sealed class CpoFolderExporter(ILogger logger, IShareClient shareClient
 
 	private async Task MonitorTasks()
 	{
-		// Polls every 100 ms and returns once no worker counts itself busy and the queue is empty.
+		// Polls every 100 ms and returns once the queue is empty and then no worker counts itself
+		// busy. The queue is read first: a worker counts itself before it takes a folder.
 		do
 		{
 			await Task.Delay(100);
-		} while (activeTasks != 0 || !foldersQueue.IsEmpty);
+		} while (!foldersQueue.IsEmpty || activeTasks != 0);
 	}
 
 	private async Task ProcessDirAsync()
@@ -72,27 +73,29 @@ internal sealed class CpoFolderExporter(ILogger logger, IShareClient shareClient
 
 		while (true)
 		{
+			// A worker counts itself busy before it looks for a folder, so no folder is ever held
+			// by a worker that the monitor does not count
+			if (!isTaskActive)
+			{
+				isTaskActive = true;
+				Interlocked.Increment(ref activeTasks);
+			}
+
 			// Wait for work
 			if (!foldersQueue.TryDequeue(out folder))
 			{
 				// A worker stays counted across consecutive folders and leaves the count only when
-				// it finds the queue empty. It then polls again once a second.
+				// it finds the queue empty. If no other worker is busy then, the walk is done and
+				// the worker ends; else it polls again once a second.
 				if (isTaskActive)
 				{
 					isTaskActive = false;
-					Interlocked.Decrement(ref activeTasks);
+					if (Interlocked.Decrement(ref activeTasks) == 0) return;
 				}
 
 				// Wait until new tasks are added
 				await Task.Delay(1000);
 				continue;
-			}
-
-			// If the queue has a folder, this task is active
-			if (!isTaskActive)
-			{
-				isTaskActive = true;
-				Interlocked.Increment(ref activeTasks);
 			}
 
 			try
@@ -111,10 +114,10 @@ internal sealed class CpoFolderExporter(ILogger logger, IShareClient shareClient
 					}
 				}
 			}
-			catch (Exception e) when (e is global::Azure.RequestFailedException or DirectoryNotFoundException)
+			catch (Exception)
 			{
-				// If something failed (a missing folder of a share or of a local source), continue
-				// with the next folder
+				// If something failed (a missing folder, or any other error while listing it),
+				// continue with the next folder, so the worker never dies while counted as busy
 				continue;
 			}
 		}
