@@ -6,8 +6,9 @@
  * Blobs: containers (exists, create, list by prefix, with or without a delimiter), blobs (read with
  * ranges, properties, upload whole or in blocks, delete). Files: shares (always there), directories
  * (create, properties, list, delete), files (create, write ranges, read with ranges, properties,
- * metadata, delete, server-side copy from a blob or file). File paths resolve without regard to
- * case, as in Azure Files. Signatures and SAS tokens are not checked.
+ * attributes, metadata, delete, server-side copy from a blob or file); a file with the ReadOnly
+ * attribute is not deleted. File paths resolve without regard to case, as in Azure Files.
+ * Signatures and SAS tokens are not checked.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -26,6 +27,7 @@ public sealed class Storage(string root)
     {
         public string? ContentType;
         public string? ContentMd5;
+        public string? FileAttributes;
         public Dictionary<string, string> Metadata = new();
         public Dictionary<string, string> Copy = new();
         public DateTimeOffset LastModified = DateTimeOffset.UtcNow;
@@ -231,6 +233,8 @@ public sealed class Storage(string root)
             await PutFileAsync(context, fullPath, parentExists, comp, key);
         else if (!File.Exists(fullPath))
             await ErrorAsync(context, 404, parentExists ? "ResourceNotFound" : "ParentNotFound");
+        else if (HttpMethods.IsDelete(request.Method) && PropertiesOf(key).FileAttributes?.Contains("ReadOnly") == true)
+            await ErrorAsync(context, 409, "ReadOnlyAttribute");
         else if (HttpMethods.IsDelete(request.Method))
             DeleteFile(context, fullPath, key);
         else
@@ -393,6 +397,8 @@ public sealed class Storage(string root)
             }
 
             SetContentHeaders(properties, request, "x-ms-");
+            if (request.Headers["x-ms-file-attributes"].ToString() is { Length: > 0 } attributes && !attributes.Equals("preserve", StringComparison.OrdinalIgnoreCase))
+                properties.FileAttributes = attributes;
             if (comp.Length == 0)
                 properties.Metadata = MetadataOf(request);
         }
@@ -590,7 +596,7 @@ public sealed class Storage(string root)
             headers["x-ms-file-creation-time"] = time;
             headers["x-ms-file-last-write-time"] = time;
             headers["x-ms-file-change-time"] = time;
-            headers["x-ms-file-attributes"] = context.Request.Query["restype"] == "directory" ? "Directory" : "Archive";
+            headers["x-ms-file-attributes"] = context.Request.Query["restype"] == "directory" ? "Directory" : properties.FileAttributes ?? "Archive";
             headers["x-ms-file-permission-key"] = "0";
             headers["x-ms-file-id"] = "0";
             headers["x-ms-file-parent-id"] = "0";

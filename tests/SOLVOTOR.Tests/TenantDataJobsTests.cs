@@ -169,6 +169,14 @@ public class TenantDataJobsTests : IDisposable
         await handler.ExecuteAsync(new CleanEnvironmentCommand(deployment, environment) { DryRun = true });
         Assert.Equal(new[] { "Cache_Data/Assets/x/info.txt", "Resources/Assets/data.xml", "Resources/Users/data.xml" }, ListFiles(environmentDir));
         Assert.Equal(1, await CountAsync("assets", environment));
+        // A read-only file cannot be deleted: the clean fails instead of waiting forever, and the users are written back.
+        var readOnly = environmentDir.GetFileReference("Cache_Data/Assets/x/info.txt");
+        readOnly.Properties.NtfsAttributes = CloudFileNtfsAttributes.ReadOnly;
+        await readOnly.SetPropertiesAsync();
+        await Assert.ThrowsAsync<Microsoft.Azure.Storage.StorageException>(() => handler.ExecuteAsync(new CleanEnvironmentCommand(deployment, environment)));
+        Assert.Equal(new[] { "Cache_Data/Assets/x/info.txt", "Resources/Users/data.xml" }, ListFiles(environmentDir));
+        readOnly.Properties.NtfsAttributes = CloudFileNtfsAttributes.Normal;
+        await readOnly.SetPropertiesAsync();
 
         var result = await handler.ExecuteAsync(new CleanEnvironmentCommand(deployment, environment));
 

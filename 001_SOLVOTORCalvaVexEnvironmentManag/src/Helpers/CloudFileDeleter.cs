@@ -50,10 +50,16 @@ internal static class CloudFileDeleter
         Stopwatch sw = Stopwatch.StartNew();
 
         // Awaiting this waits until every queued deletion has finished, including the top
-        // directory's own, so nothing is added to the queue after CompleteAdding.
-        await DeleteDirAsync(directory, contentsOnly);
-
-        queue.CompleteAdding();
+        // directory's own, so nothing is added to the queue after CompleteAdding. A failed
+        // deletion fails it; the queue is still completed, so the consumer and the log loop end.
+        try
+        {
+            await DeleteDirAsync(directory, contentsOnly);
+        }
+        finally
+        {
+            queue.CompleteAdding();
+        }
 
         await processingTask;
         await logTask;
@@ -81,13 +87,21 @@ internal static class CloudFileDeleter
 
                     queue.Add(async () =>
                     {
-                        if (!dryRun)
+                        try
                         {
-                            await cloudFile.DeleteAsync();
-                        }
+                            if (!dryRun)
+                            {
+                                await cloudFile.DeleteAsync();
+                            }
 
-                        Interlocked.Increment(ref filesDeleted);
-                        fileDeleteTcs.SetResult();
+                            Interlocked.Increment(ref filesDeleted);
+                            fileDeleteTcs.SetResult();
+                        }
+                        catch (Exception e)
+                        {
+                            // A failed delete fails the parent's wait instead of leaving it pending.
+                            fileDeleteTcs.SetException(e);
+                        }
                     });
                 }
                 else if (fileItem is CloudFileDirectory cloudFileDirectory)
@@ -108,16 +122,24 @@ internal static class CloudFileDeleter
             Func<Task>? deleteDirTask = null;
 
             // Once every child task has completed, a continuation queues this directory's own
-            // delete.
-            Task.WhenAll(fileDeleteTasks).ContinueWith(_ => queue.Add(deleteDirTask ??= async () =>
+            // delete. If a child failed, this directory fails with it and is not deleted.
+            Task.WhenAll(fileDeleteTasks).ContinueWith(children => queue.Add(deleteDirTask ??= async () =>
             {
-                if (!dryRun)
+                try
                 {
-                    await directory.DeleteAsync();
-                }
+                    await children;
+                    if (!dryRun)
+                    {
+                        await directory.DeleteAsync();
+                    }
 
-                Interlocked.Increment(ref dirsDeleted);
-                dirDeleteTcs.SetResult();
+                    Interlocked.Increment(ref dirsDeleted);
+                    dirDeleteTcs.SetResult();
+                }
+                catch (Exception e)
+                {
+                    dirDeleteTcs.SetException(e);
+                }
             }));
 
             return dirDeleteTcs.Task;

@@ -1,8 +1,8 @@
 /*
  * Empties one environment of a tenant while keeping its users: the users' data.xml is read into
  * memory, the environment's whole file directory is deleted, the environment is cleaned from the
- * Postgres database, and the saved users file is written back. The read must come before the
- * delete, because afterwards the file is gone.
+ * Postgres database, and the saved users file is written back, also when a deletion step fails.
+ * The read must come before the delete, because afterwards the file is gone.
  */
 using System;
 using System.Threading.Tasks;
@@ -39,23 +39,29 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Migration
             // restored.
             var deleteStopwatch = System.Diagnostics.Stopwatch.StartNew();
 
-            log?.Invoke("Deleting all data...");
-            await CloudFileDeleter.DeleteDirectoryAsync(environmentDir, true, log, dryRun);
-            log?.Invoke("Finished deleting data.");
+            try
+            {
+                log?.Invoke("Deleting all data...");
+                await CloudFileDeleter.DeleteDirectoryAsync(environmentDir, true, log, dryRun);
+                log?.Invoke("Finished deleting data.");
 
-            // The Cleaner is built even on a dry run, so the connection string lookup still
-            // happens.
-            var cleaner = new DBToolkit.Cleaner(await postgresLocator.GetPostgresAppConnectionStringAsync(tenant), loggerFactory.CreateLogger<DBToolkit.Cleaner>());
-            if (!dryRun)
-                await cleaner.CleanEnvironmentAsync(environmentName);
-            else
-                log?.Invoke("Skipping cleaning the environment from the DB for dry run");
+                // The Cleaner is built even on a dry run, so the connection string lookup still
+                // happens.
+                var cleaner = new DBToolkit.Cleaner(await postgresLocator.GetPostgresAppConnectionStringAsync(tenant), loggerFactory.CreateLogger<DBToolkit.Cleaner>());
+                if (!dryRun)
+                    await cleaner.CleanEnvironmentAsync(environmentName);
+                else
+                    log?.Invoke("Skipping cleaning the environment from the DB for dry run");
 
-            deleteStopwatch.Stop();
-
-            log?.Invoke("Restoring users...");
-            // Runs on dry runs too, writing the copy read earlier back to the same path.
-            await XmlFileHelper.SaveXmlDocumentAsync(usersDataXml, usersDataFile);
+                deleteStopwatch.Stop();
+            }
+            finally
+            {
+                log?.Invoke("Restoring users...");
+                // Runs on dry runs too, and when a deletion step throws, writing the copy read
+                // earlier back to the same path.
+                await XmlFileHelper.SaveXmlDocumentAsync(usersDataXml, usersDataFile);
+            }
 
             log?.Invoke(string.Join(System.Environment.NewLine,
                 $"Finished cleaning '{environmentName}'!",
