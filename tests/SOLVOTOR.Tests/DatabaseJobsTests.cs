@@ -172,6 +172,13 @@ public class DatabaseJobsTests : IDisposable
         // A second run skips the environment that is already imported.
         await importer.ExecuteAsync(ConnectionString, new LocalSource(root), errors, dryRun: false);
         Assert.Equal(4, await CountAsync("assets", environment));
+
+        // A failing stage fails the import instead of importing nothing: here the data file of an
+        // upper-case environment folder, read under the lower-cased name this disk does not have.
+        var mixedCase = Path.Combine(_directory, "mixed-case");
+        Write(Path.Combine(mixedCase, "Environments", "Upper-" + environment, "Resources", "Fonts", "data.xml"), "<Fonts><items /></Fonts>");
+        var failure = await Assert.ThrowsAnyAsync<Exception>(() => importer.ExecuteAsync(ConnectionString, new LocalSource(mixedCase), errors, dryRun: false));
+        Assert.IsType<DirectoryNotFoundException>(failure.GetBaseException());
     }
 
     private static void Write(string path, string text)

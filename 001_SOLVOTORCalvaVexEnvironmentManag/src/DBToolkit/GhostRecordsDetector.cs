@@ -64,11 +64,13 @@ public sealed class GhostRecordsDetector
         try
         {
             // When no record is missing, block3 completes without a batch and ReceiveAsync throws
-            // InvalidOperationException, so no report is saved and null is returned.
+            // InvalidOperationException, so no report is saved and null is returned. When a check
+            // failed, block3 faulted instead, and awaiting its completion rethrows that failure.
             ghostRecords = (await block3.ReceiveAsync()).ToList();
         }
         catch (InvalidOperationException)
         {
+            await block3.Completion;
             return null;
         }
         var zipArchiveCsvWriter = new ZipArchiveCsvWriter();

@@ -131,7 +131,8 @@ internal sealed class BaseBlocksController<TResource>
 
     /// <summary>
     /// When the block completes without providing an item, ReceiveAsync throws
-    /// InvalidOperationException, which becomes an empty result.
+    /// InvalidOperationException, which becomes an empty result; a block that faulted rethrows its
+    /// fault instead.
     /// </summary>
     public static async Task<IEnumerable<TResource>> ReceiveAsync(ISourceBlock<IEnumerable<TResource>> completionBlock)
     {
@@ -141,6 +142,7 @@ internal sealed class BaseBlocksController<TResource>
         }
         catch (InvalidOperationException)
         {
+            await completionBlock.Completion;
             return Enumerable.Empty<TResource>();
         }
     }
