@@ -139,6 +139,8 @@ public class TenantDataJobsTests : IDisposable
         var wrongName = await Assert.ThrowsAsync<Exception>(() => handler.ExecuteAsync(
             new ExportFromDatabaseCommand(StandIn.AcmeProductionDeployment, "cp-acm-999")));
         Assert.Contains("is not linked", wrongName.Message);
+        await handler.ExecuteAsync(new ExportFromDatabaseCommand(StandIn.AcmeProductionDeployment, environment) { DryRun = true });
+        Assert.False(await environmentDir.GetFileReference("environment.cdb").ExistsAsync());
 
         var result = await handler.ExecuteAsync(new ExportFromDatabaseCommand(StandIn.AcmeProductionDeployment, environment));
 

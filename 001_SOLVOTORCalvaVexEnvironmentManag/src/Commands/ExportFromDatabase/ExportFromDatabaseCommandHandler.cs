@@ -2,9 +2,9 @@
  * Exports an environment's database and stores it in that environment's cloud directory. It first
  * confirms the deployment is linked to the requested environment and resolves the tenant. It then
  * exports through the tenant's application connection string into a fresh temporary folder and
- * uploads the file as environment.cdb. Messages go to a collected log, the logger and the optional
- * progress sink, and the log is returned in the result. The temporary folder is removed whether or
- * not the export and upload succeed.
+ * uploads the file as environment.cdb; a dry run exports but uploads nothing. Messages go to a
+ * collected log, the logger and the optional progress sink, and the log is returned in the result.
+ * The temporary folder is removed whether or not the export and upload succeed.
  */
 using Microsoft.Extensions.Logging;
 using SOLVOTOR.CalvaVex.Environment.Management.DBToolkit;
@@ -103,7 +103,7 @@ public sealed class ExportFromDatabaseCommandHandler : ICommandHandler<
             // The fixed name environment.cdb is used in the target directory as well, so every
             // export for an environment targets the same file.
             var file = targetDir.GetFileReference("environment.cdb");
-            await file.UploadFromFileAsync(exportFilePath);
+            if (!dryRun) await file.UploadFromFileAsync(exportFilePath);
 
             Info($"Finished uploading to {file.Uri}");
         }
