@@ -39,6 +39,8 @@ public class DatabaseJobsTests : IDisposable
         var zip = await exporter.ExportAsync(_directory, source);
         var target = NewEnvironmentName("Import");
         await exporter.ImportAsync(zip, target);
+        // The import has closed the zip file it read.
+        Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), fd => { try { return new FileInfo(fd).LinkTarget == zip; } catch (IOException) { return false; } });
 
         Assert.Equal(Path.Combine(_directory, source + "_20240101000000_Initial.zip"), zip);
         var imported = await QueryAsync(

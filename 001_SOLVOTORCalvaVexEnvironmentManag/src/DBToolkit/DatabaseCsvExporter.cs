@@ -57,7 +57,7 @@ public sealed class DatabaseCsvExporter
     /// </summary>
     public async Task ImportAsync(string file, string environmentName = null)
     {
-        var zipArchiveCsvReader = new ZipArchiveCsvReader(file);
+        using var zipArchiveCsvReader = new ZipArchiveCsvReader(file);
         await ImportAllAsync(zipArchiveCsvReader, environmentName);
     }
 

@@ -18,7 +18,7 @@ public sealed class GhostRecordsCleaner
 
     public async Task Clean(string file)
     {
-        var reader = new ZipArchiveCsvReader(file);
+        using var reader = new ZipArchiveCsvReader(file);
 
         await CleanupResource(reader, "assets");
         await CleanupResource(reader, "documents");

@@ -14,7 +14,7 @@ internal sealed class ZipArchiveCsvReader : IDisposable
 
     public ZipArchiveCsvReader(string path)
     {
-        zipArchive = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read, true);
+        zipArchive = new ZipArchive(File.OpenRead(path), ZipArchiveMode.Read, false);
     }
 
     public void Dispose()
