@@ -111,8 +111,9 @@ namespace SOLVOTOR.CalvaVex.Environment.Management
         {
             var frontDoors = await _azureClient.GetFrontDoorsAsync(region, environment);
             // Region and stage come from the query, not from the front door, so each front door is
-            // reported under the pair the client returned it for.
-            return frontDoors.Select(n => new Tenant
+            // reported under the pair the client returned it for. A front door without a Tenant
+            // tag belongs to no tenant and is skipped.
+            return frontDoors.Where(n => n.Tags?.ContainsKey("Tenant") == true).Select(n => new Tenant
             {
                 Name = GetTenantName(n),
                 Region = region,
@@ -134,8 +135,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management
 
         private static string GetTenantName(Microsoft.Azure.Management.FrontDoor.Models.FrontDoorModel frontDoor)
         {
-            // Indexes the tag directly, so a front door without a Tenant tag makes this throw
-            // instead of being skipped.
+            // Indexes the tag directly; front doors without a Tenant tag are skipped before this.
             return frontDoor.Tags["Tenant"];
         }
 

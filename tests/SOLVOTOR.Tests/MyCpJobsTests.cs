@@ -63,6 +63,7 @@ public class MyCpJobsTests
         var azure = new AzureClient(StandIn.AzureOptions);
         var finder = new TenantFinder(azure);
         var handler = new AddHostnameCommandHandler(azure, _myCp, finder, NullLogger<AddHostnameCommandHandler>.Instance);
+        // East US production also holds a Front Door without a Tenant tag (the seed's fd-shared), which the lookups pass over.
         var alpha = await finder.GetTenantAsync("alpha");
         var endpointsBefore = (await azure.GetFrontDoorAsync(alpha)).FrontendEndpoints.Count;
         var name = $"shop-{Guid.NewGuid():N}"[..13];

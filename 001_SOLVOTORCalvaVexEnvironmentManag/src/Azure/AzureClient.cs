@@ -77,10 +77,10 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Azure
         {
             ArgumentValidation.ThrowIfNull(nameof(tenant), tenant);
 
-            // The Tenant tag is read with the indexer and compared case-sensitively, so every
-            // candidate Front Door must carry that tag. SingleOrDefault throws if two Front Doors
-            // match the tenant, and none found becomes an AzureApiException.
-            return (await GetFrontDoorsAsync(tenant.Region, tenant.Environment)).SingleOrDefault(fd => fd.Tags["Tenant"] == tenant.Name) ??
+            // The Tenant tag is matched case-insensitively through HasTag, like the other tags, so a
+            // Front Door without tags or without that tag is passed over. SingleOrDefault throws if
+            // two Front Doors match the tenant, and none found becomes an AzureApiException.
+            return (await GetFrontDoorsAsync(tenant.Region, tenant.Environment)).SingleOrDefault(fd => HasTag(fd.Tags, "Tenant", tenant.Name)) ??
                    throw new AzureApiException($"Could not find Front Door for tenant '{tenant.Name}'!");
         }
 
