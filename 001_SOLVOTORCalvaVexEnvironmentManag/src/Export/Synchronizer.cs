@@ -57,8 +57,8 @@ public sealed class Synchronizer
 		var args = ConstructArguments(environmentRootDirectoryPath, fullDropzoneUrl, includeHistoryXml,
 			transferRateLimit);
 
-		await AzCopyHelper.StartAzCopyProcess(azcopyPath, args, ProcessOutputHandler, ProcessErrorHandler)
-			.WaitForExitAsync()
+		using var azCopyProcess = AzCopyHelper.StartAzCopyProcess(azcopyPath, args, ProcessOutputHandler, ProcessErrorHandler);
+		await azCopyProcess.WaitForExitAsync()
 			.ConfigureAwait(false);
 
 		AzCopyHelper.CleanUpAzCopyExecutable(azcopyPath);

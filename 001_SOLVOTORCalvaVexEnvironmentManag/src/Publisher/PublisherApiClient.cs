@@ -121,7 +121,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Publisher
 
             var body = CreateSoapRequestBody("ResourceItemAddBodyWrapper",
                 $"<xml>{SecurityElement.Escape(userXml)}</xml><fileData></fileData>");
-            return RequestAsync(HttpMethod.Post, $"/rest-api/v1/resources/Users/items?newName={username}&folderPath=undefined", body);
+            return RequestAsync(HttpMethod.Post, $"/rest-api/v1/resources/Users/items?newName={Uri.EscapeDataString(username)}&folderPath=undefined", body);
         }
 
         private async Task<XmlDocument> RequestXmlAsync(HttpMethod method, string relativeUri, string xmlContent,

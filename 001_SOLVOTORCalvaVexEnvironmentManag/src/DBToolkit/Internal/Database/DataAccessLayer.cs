@@ -88,7 +88,7 @@ internal sealed class DataAccessLayer(string sqlConnectionString)
     public async Task WriteRowsAsync(
         string table, IAsyncEnumerable<IEnumerable<string>> rows, string? environmentName = null)
     {
-        var enumerator = rows.GetAsyncEnumerator();
+        await using var enumerator = rows.GetAsyncEnumerator();
         var header = (await GetImportedHeaderAsync(enumerator)).ToList();
 
         await ValidateHeaderAsync(table, header);

@@ -107,7 +107,7 @@ internal sealed class AssetsMigrator : CpoPagedResourceMigrator<Asset>
                 continue;
             }
 
-            var stream = new StreamReader(file.Value.Content);
+            using var stream = new StreamReader(file.Value.Content);
             resource.AssetInfo = await stream.ReadToEndAsync();
         }
 
