@@ -73,7 +73,7 @@ public sealed class GhostRecordsDetector
             await block3.Completion;
             return null;
         }
-        var zipArchiveCsvWriter = new ZipArchiveCsvWriter();
+        using var zipArchiveCsvWriter = new ZipArchiveCsvWriter();
         await CreateReport(ghostRecords, zipArchiveCsvWriter);
 
         file = !string.IsNullOrEmpty(file) ? file : shareName + ".zip";

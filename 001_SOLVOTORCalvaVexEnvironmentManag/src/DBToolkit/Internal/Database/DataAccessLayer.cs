@@ -58,7 +58,7 @@ internal sealed class DataAccessLayer(string sqlConnectionString)
     public async Task DeleteGhostRecordsAsync(
         string table, IAsyncEnumerable<IEnumerable<string>> rows)
     {
-        var enumerator = rows.GetAsyncEnumerator();
+        await using var enumerator = rows.GetAsyncEnumerator();
         await enumerator.MoveNextAsync();
 
         var header = enumerator.Current.ToList();

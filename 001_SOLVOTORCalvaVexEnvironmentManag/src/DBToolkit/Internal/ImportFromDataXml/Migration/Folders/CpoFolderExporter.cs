@@ -114,10 +114,11 @@ internal sealed class CpoFolderExporter(ILogger logger, IShareClient shareClient
 					}
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
-				// If something failed (a missing folder, or any other error while listing it),
-				// continue with the next folder, so the worker never dies while counted as busy
+				// If something failed (a missing folder, or any other error while listing it), log it
+				// and continue with the next folder, so the worker never dies while counted as busy
+				logger.LogWarning(e, "Could not list folder {Folder}", folder);
 				continue;
 			}
 		}
