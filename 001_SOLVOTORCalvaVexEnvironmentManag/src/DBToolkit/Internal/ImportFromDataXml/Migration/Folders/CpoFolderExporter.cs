@@ -87,11 +87,8 @@ internal sealed class CpoFolderExporter(ILogger logger, IShareClient shareClient
 				// A worker stays counted across consecutive folders and leaves the count only when
 				// it finds the queue empty. If no other worker is busy then, the walk is done and
 				// the worker ends; else it polls again once a second.
-				if (isTaskActive)
-				{
-					isTaskActive = false;
-					if (Interlocked.Decrement(ref activeTasks) == 0) return;
-				}
+				isTaskActive = false;
+				if (Interlocked.Decrement(ref activeTasks) == 0) return;
 
 				// Wait until new tasks are added
 				await Task.Delay(1000);
