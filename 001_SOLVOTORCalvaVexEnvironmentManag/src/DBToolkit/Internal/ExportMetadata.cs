@@ -22,12 +22,12 @@ internal sealed class ExportMetadata
     public string DbServer { get; set; }
 
     /// <summary>
-    /// Takes the text after "server=" up to the next semicolon, ignoring case, so
-    /// "Server=db1;Port=5432;" gives "db1"; without a match DbServer is empty.
+    /// Takes the text after "server=" up to the next semicolon or the end, ignoring case, so
+    /// "Server=db1;Port=5432;" and "Port=5432;Server=db1" give "db1"; without a match DbServer is empty.
     /// </summary>
     private static string GetDbServer(string sqlConnectionString)
     {
-        var regex = new Regex("server=([^;]+);", RegexOptions.IgnoreCase);
+        var regex = new Regex("server=([^;]+)", RegexOptions.IgnoreCase);
         var match = regex.Match(sqlConnectionString);
         return match.Groups[1].Value;
     }
