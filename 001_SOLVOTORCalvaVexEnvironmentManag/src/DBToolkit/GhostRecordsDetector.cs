@@ -17,8 +17,8 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.DBToolkit;
 public sealed class GhostRecordsDetector
 {
     private readonly string shareName;
-    private readonly BatchBlock<GhostRecord> block1;
-    private readonly BatchBlock<GhostRecord> block3;
+    private readonly BatchBlock<GhostRecord> recordBatchBlock;
+    private readonly BatchBlock<GhostRecord> ghostRecordsBlock;
     private readonly DataAccessLayer dataAccessLayer;
     private readonly AzureShareClient shareClient;
 
@@ -30,20 +30,20 @@ public sealed class GhostRecordsDetector
 
         // The last block's size of int.MaxValue means it never fills, so it releases its single
         // batch only when completion arrives.
-        block1 = new BatchBlock<GhostRecord>(100);
-        var block2 = new TransformManyBlock<IEnumerable<GhostRecord>, GhostRecord>(Check,
+        recordBatchBlock = new BatchBlock<GhostRecord>(100);
+        var checkBlock = new TransformManyBlock<IEnumerable<GhostRecord>, GhostRecord>(Check,
             new ExecutionDataflowBlockOptions
             {
                 MaxDegreeOfParallelism = 128
             });
-        block3 = new BatchBlock<GhostRecord>(int.MaxValue);
+        ghostRecordsBlock = new BatchBlock<GhostRecord>(int.MaxValue);
 
-        block1.LinkTo(block2, new DataflowLinkOptions
+        recordBatchBlock.LinkTo(checkBlock, new DataflowLinkOptions
         {
             PropagateCompletion = true
         });
 
-        block2.LinkTo(block3, new DataflowLinkOptions
+        checkBlock.LinkTo(ghostRecordsBlock, new DataflowLinkOptions
         {
             PropagateCompletion = true
         });
@@ -55,22 +55,24 @@ public sealed class GhostRecordsDetector
         await PostRecordsForTable("documents", environment);
         await PostRecordsForTable("fonts", environment);
 
-        // Completion flows through both links. It pushes the partial last batch of block1 into
-        // Check and makes block3 emit everything it gathered as one batch.
-        block1.Complete();
+        // Completion flows through both links. It pushes the partial last batch of
+        // recordBatchBlock into Check and makes ghostRecordsBlock emit everything it gathered as
+        // one batch.
+        recordBatchBlock.Complete();
 
         List<GhostRecord> ghostRecords;
 
         try
         {
-            // When no record is missing, block3 completes without a batch and ReceiveAsync throws
-            // InvalidOperationException, so no report is saved and null is returned. When a check
-            // failed, block3 faulted instead, and awaiting its completion rethrows that failure.
-            ghostRecords = (await block3.ReceiveAsync()).ToList();
+            // When no record is missing, ghostRecordsBlock completes without a batch and
+            // ReceiveAsync throws InvalidOperationException, so no report is saved and null is
+            // returned. When a check failed, ghostRecordsBlock faulted instead, and awaiting its
+            // completion rethrows that failure.
+            ghostRecords = (await ghostRecordsBlock.ReceiveAsync()).ToList();
         }
         catch (InvalidOperationException)
         {
-            await block3.Completion;
+            await ghostRecordsBlock.Completion;
             return null;
         }
         using var zipArchiveCsvWriter = new ZipArchiveCsvWriter();
@@ -106,7 +108,7 @@ public sealed class GhostRecordsDetector
             var record = iterator.Current;
             // This BatchBlock has no capacity limit, so Post accepts every record. Quotes are
             // trimmed so the values can form a share path.
-            block1.Post(new GhostRecord
+            recordBatchBlock.Post(new GhostRecord
             {
                 Columns = record,
                 Header = header,
