@@ -1,9 +1,9 @@
 /*
- * Hands out a directory client for the string it is given.
+ * Hands out a directory client for a directory path in the share.
  */
 namespace SOLVOTOR.CalvaVex.Environment.Management.DBToolkit.Internal.ImportFromDataXml.Storage.Abstraction;
 
 internal interface IShareClient
 {
-    IDirectoryClient GetDirectoryClient(string v);
+    IDirectoryClient GetDirectoryClient(string directoryPath);
 }

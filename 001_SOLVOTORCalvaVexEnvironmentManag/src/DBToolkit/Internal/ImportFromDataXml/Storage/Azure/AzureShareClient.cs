@@ -30,8 +30,8 @@ internal class AzureShareClient : IShareClient
             });
     }
 
-    public IDirectoryClient GetDirectoryClient(string v)
+    public IDirectoryClient GetDirectoryClient(string directoryPath)
     {
-        return new AzureDirectoryClient(client.GetDirectoryClient(v));
+        return new AzureDirectoryClient(client.GetDirectoryClient(directoryPath));
     }
 }
