@@ -72,9 +72,9 @@ internal sealed class Reporter
 		string environmentRootDirectoryPath)
 	{
 		// Counts every file in every subfolder, whatever its extension.
-		var filesSize = Directory.GetFiles(environmentRootDirectoryPath, "*.*", SearchOption.AllDirectories);
-		var totalSize = filesSize.Select(name => new FileInfo(name).Length).Sum();
-		return (filesSize.Length, totalSize);
+		var files = Directory.GetFiles(environmentRootDirectoryPath, "*.*", SearchOption.AllDirectories);
+		var totalSize = files.Select(name => new FileInfo(name).Length).Sum();
+		return (files.Length, totalSize);
 	}
 
 	private static async Task ValidateDataXmlFiles(TextWriter writer, string environmentRootDirectoryPath)

@@ -33,8 +33,8 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Migration
 
             var accountKey = await azureClient.GetMigrationStorageAccountKeyAsync(region);
 
-            var clientCreds = accountKey.GetAccount();
-            var blobClient = clientCreds.CreateCloudBlobClient();
+            var storageAccount = accountKey.GetAccount();
+            var blobClient = storageAccount.CreateCloudBlobClient();
 
             var container = blobClient.GetContainerReference(containerName);
             // Existence is checked before dryRun, so a dry run against an existing container logs

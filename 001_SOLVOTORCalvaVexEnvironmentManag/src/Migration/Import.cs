@@ -239,15 +239,15 @@ internal sealed class Import
     /// </summary>
     private async Task CleanUpOfBrokenInfoForAssets()
     {
-        var hasAssetsInfoBrokenRecords = await DBHelper.GetListOfBrokenInfoAssetsIdAsync(saasEnvironment.EnvironmentName!, DbConnectionString, log);
+        var brokenInfoAssetsIds = await DBHelper.GetListOfBrokenInfoAssetsIdAsync(saasEnvironment.EnvironmentName!, DbConnectionString, log);
 
-        if (hasAssetsInfoBrokenRecords.Count > 0)
+        if (brokenInfoAssetsIds.Count > 0)
         {
             Log($"Cleaning up of broken info for assets for environment '{saasEnvironment.EnvironmentName}' from the DB...");
 
-            await CleanDestinationCacheDataPreviewsFoldersForBrokenAssetsInfoAsync(hasAssetsInfoBrokenRecords);
+            await CleanDestinationCacheDataPreviewsFoldersForBrokenAssetsInfoAsync(brokenInfoAssetsIds);
             if (!dryRun) await DBHelper.UpdateAssetsInfoFieldInDatabaseToNullAsync(saasEnvironment.EnvironmentName!, DbConnectionString, log);
-            CSVHelper.CreateCSVFileOfBrokenAssetsId(hasAssetsInfoBrokenRecords, saasEnvironment.EnvironmentName!);
+            CSVHelper.CreateCSVFileOfBrokenAssetsId(brokenInfoAssetsIds, saasEnvironment.EnvironmentName!);
 
             Log($"Finished cleaning up of broken info for assets for environment '{saasEnvironment.EnvironmentName}' from the DB");
         }

@@ -87,10 +87,10 @@ public sealed class CreateEnvironmentsCommandHandler : ICommandHandler<CreateEnv
             // Prefixes each inner message with the environment's short name and a colon; these
             // messages reach only the caller's progress, never the returned log, and are dropped
             // when progress is null.
-            var createProductionProgress = new Progress<string>(message => { progress?.Report(environment.ShortName + ": " + message); });
+            var createEnvironmentProgress = new Progress<string>(message => { progress?.Report(environment.ShortName + ": " + message); });
 
             // Awaited one at a time; if it throws, the results already gathered are not returned.
-            var createCalvavexResult = await _createEnvironmentCommandHandler.ExecuteAsync(createCalvavexCommand, createProductionProgress);
+            var createCalvavexResult = await _createEnvironmentCommandHandler.ExecuteAsync(createCalvavexCommand, createEnvironmentProgress);
 
             results.Add(createCalvavexResult);
 

@@ -209,18 +209,18 @@ internal sealed class DataAccessLayer(string sqlConnectionString)
 
     private static List<string> ReadRow(IDataRecord reader)
     {
-        var rows = new List<string>();
+        var row = new List<string>();
 
-        for (var x = 0; x < reader.FieldCount; x++)
+        for (var i = 0; i < reader.FieldCount; i++)
         {
-            var rowObject = reader.GetValue(x);
+            var value = reader.GetValue(i);
 
-            rows.Add(Convert.IsDBNull(rowObject)
+            row.Add(Convert.IsDBNull(value)
                 ? "[NULL]"
-                : '\"' + Convert.ToString(rowObject, CultureInfo.InvariantCulture) + '\"');
+                : '\"' + Convert.ToString(value, CultureInfo.InvariantCulture) + '\"');
         }
 
-        return rows;
+        return row;
     }
 
     private async IAsyncEnumerable<List<string>> ExecuteQueryWithReaderAsync(string table, string query)

@@ -98,21 +98,21 @@ internal static class ResourceParser
         // A comma becomes a decimal point because ParseDouble's NumberStyles.Any treats ',' as a
         // thousands separator. Example: "1,5 MB" becomes "1.5MB", then 1.5 × 1048576 = 1572864.
         value = value.Replace(',', '.').Replace(" ", "");
-        var multipler = 1;
+        var multiplier = 1;
 
         if (value.Contains("kb", StringComparison.InvariantCultureIgnoreCase))
         {
-            multipler = 1024;
+            multiplier = 1024;
             value = value.Replace("kb", "", StringComparison.InvariantCultureIgnoreCase);
         }
         else if (value.Contains("mb", StringComparison.InvariantCultureIgnoreCase))
         {
-            multipler = 1024 * 1024;
+            multiplier = 1024 * 1024;
             value = value.Replace("mb", "", StringComparison.InvariantCultureIgnoreCase);
         }
 
         // The cast truncates, and a failed parse stays null; an unknown suffix such as "gb" fails
         // to parse and gives null.
-        return (long?)(ParseDouble(value) * multipler);
+        return (long?)(ParseDouble(value) * multiplier);
     }
 }

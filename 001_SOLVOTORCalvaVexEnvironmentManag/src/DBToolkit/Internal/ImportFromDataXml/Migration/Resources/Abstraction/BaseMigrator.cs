@@ -465,7 +465,7 @@ internal abstract class BaseMigrator<TResource> : IMigrator
     private IEnumerable<TResource> GetUniqueItems(IEnumerable<TResource> resources, Func<TResource, string> keySelector, string reason)
     {
         // Per key, holds the lowest index seen and how many resources share the key.
-        var uniqueDictionary = new Dictionary<string, (long FileIndex, int DublicationsCount)>();
+        var uniqueDictionary = new Dictionary<string, (long FileIndex, int DuplicationsCount)>();
 
         foreach (var resource in resources)
         {
@@ -476,7 +476,7 @@ internal abstract class BaseMigrator<TResource> : IMigrator
             }
             else
             {
-                var currentCount = uniqueDictionary[key].DublicationsCount;
+                var currentCount = uniqueDictionary[key].DuplicationsCount;
                 var minimumIndex = Math.Min(uniqueDictionary[key].FileIndex, resource.DatafileRelativeIndex);
                 // Example: one id at 10002 (item 2 of "data.xml") and at 30000 (item 0 of
                 // "data3.xml") becomes (10002, 2).
@@ -490,12 +490,12 @@ internal abstract class BaseMigrator<TResource> : IMigrator
         foreach (var resource in resources)
         {
             var currentFileIndex = uniqueDictionary[keySelector(resource)].FileIndex;
-            var dublicationsCount = uniqueDictionary[keySelector(resource)].DublicationsCount;
+            var duplicationsCount = uniqueDictionary[keySelector(resource)].DuplicationsCount;
             if (currentFileIndex == resource.DatafileRelativeIndex)
             {
                 // The kept copy is still reported as "exported" so every member of a duplicate
                 // group appears in the report.
-                if (dublicationsCount > 1)
+                if (duplicationsCount > 1)
                 {
                     logger.LogTrace("Duplication {0}", keySelector(resource));
                     errorReporter.Report(source.TenantName, resource.DataFile.Environment, ResourceName,
