@@ -366,7 +366,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Azure
         {
             // Migration accounts always live in the subscription keyed "SAAS-Operations"; the
             // indexer throws if that key is absent from the options.
-            string subscriptionId = options.SubscriptionIds["SAAS-Operations"].ToString();
+            string subscriptionId = options.SubscriptionIds[Constants.SubscriptionNames.Operations].ToString();
             var storageAccounts = await CreateClient(subscriptionId).StorageAccounts.ListAsync();
             return storageAccounts.Where(st => HasTag(st.Tags, "StorageType", "Migration"));
         }

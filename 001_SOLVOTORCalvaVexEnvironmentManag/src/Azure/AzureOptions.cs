@@ -23,7 +23,7 @@ public sealed class AzureOptions
         { "SAAS-PRD", Guid.Parse("00000000-0000-0000-0000-000000000001") },
         { "SAAS-SBX", Guid.Parse("00000000-0000-0000-0000-000000000002") },
         { "SAAS-DEV", Guid.Parse("00000000-0000-0000-0000-000000000003") },
-        { "SAAS-Operations", Guid.Parse("00000000-0000-0000-0000-000000000004") },
+        { Constants.SubscriptionNames.Operations, Guid.Parse("00000000-0000-0000-0000-000000000004") },
     };
 
     public Guid GetSubscriptionId(Environment environment)

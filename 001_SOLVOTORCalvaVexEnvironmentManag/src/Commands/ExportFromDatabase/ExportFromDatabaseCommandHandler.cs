@@ -93,7 +93,7 @@ public sealed class ExportFromDatabaseCommandHandler : ICommandHandler<
         {
             // The exporter gets the folder, the environment to filter by and the file name, and
             // returns the full path of the written file, which is uploaded unchanged.
-            var exportFilePath = await databaseExporter.ExportAsync(tempDir, environmentName, "environment.cdb");
+            var exportFilePath = await databaseExporter.ExportAsync(tempDir, environmentName, Constants.DbExportFileName);
             Info($"DB export created at '{exportFilePath}'");
 
             Info("Uploading export file to environment directory...");
@@ -102,7 +102,7 @@ public sealed class ExportFromDatabaseCommandHandler : ICommandHandler<
 
             // The fixed name environment.cdb is used in the target directory as well, so every
             // export for an environment targets the same file.
-            var file = targetDir.GetFileReference("environment.cdb");
+            var file = targetDir.GetFileReference(Constants.DbExportFileName);
             if (!dryRun) await file.UploadFromFileAsync(exportFilePath);
 
             Info($"Finished uploading to {file.Uri}");
