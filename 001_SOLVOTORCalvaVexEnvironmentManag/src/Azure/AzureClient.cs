@@ -32,7 +32,6 @@ using static Microsoft.Azure.Management.ResourceManager.Fluent.Core.HttpLoggingD
 using Microsoft.Azure.Management.Storage.Fluent;
 using Microsoft.Azure.Management.Monitor.Fluent;
 using Dasync.Collections;
-using Microsoft.Azure.Management.Dns.Models;
 
 namespace SOLVOTOR.CalvaVex.Environment.Management.Azure
 {
@@ -93,7 +92,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Azure
             var resourceGroups = await CreateClient(subscriptionId).ResourceGroups.ListByTagAsync("Region", region.LongName);
 
             using var fdClient = new FrontDoorManagementClient(credentials) { SubscriptionId = subscriptionId };
-            var frontDoors = await fdClient.FrontDoors.ListWithHttpMessagesAsync().OrThrow($"Could not enumerate Front Door instances in subscription '{subscriptionId}'"); ;
+            var frontDoors = await fdClient.FrontDoors.ListWithHttpMessagesAsync().OrThrow($"Could not enumerate Front Door instances in subscription '{subscriptionId}'");
 
             var environmentTagValue = environment.ShortName;
             // The Environment tag is matched case-insensitively through HasTag, but resource group

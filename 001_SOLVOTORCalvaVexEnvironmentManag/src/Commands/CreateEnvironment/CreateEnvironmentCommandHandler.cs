@@ -173,10 +173,10 @@ public sealed class CreateEnvironmentCommandHandler : ICommandHandler<CreateEnvi
         if (command.DeferFrontDoorUpdate == false)
         {
             sendMessage("Updating Front Door...");
-            // Only the new FQDN is registered, and the lambda routes the client's messages into
+            // Only the new FQDN is registered, and sendMessage routes the client's messages into
             // the same log. When the update is deferred, the DNS record exists but this run adds
             // no endpoint for it.
-            await _azureClient.CreateFrontDoorEndPointsAsync(tenant, new[] { environmentFqdn }, x => sendMessage(x), command.DryRun);
+            await _azureClient.CreateFrontDoorEndPointsAsync(tenant, new[] { environmentFqdn }, sendMessage, command.DryRun);
             sendMessage("Updated Front Door");
         }
         else

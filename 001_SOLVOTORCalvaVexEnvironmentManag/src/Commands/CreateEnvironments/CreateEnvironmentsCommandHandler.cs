@@ -31,7 +31,7 @@ public sealed class CreateEnvironmentsCommandHandler : ICommandHandler<CreateEnv
     {
         ArgumentValidation.ThrowIfNull(nameof(command), command);
         var region = ArgumentValidation.ValidatedNotNull(command.Region, nameof(command.Region));
-        var results = new List<Commands.CreateEnvironment.CreateEnvironmentResult>();
+        var results = new List<CreateEnvironmentResult>();
         var log = new List<string>();
 
         // Every step message is written three ways, and only the list copy carries a sortable

@@ -11,7 +11,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.Commands.CreateEnvironments;
 
 public sealed record CreateEnvironmentsResult : ResultBase
 {
-    public List<Commands.CreateEnvironment.CreateEnvironmentResult> EnvironmentResults { get; init; } = new();
+    public List<CreateEnvironmentResult> EnvironmentResults { get; init; } = new();
 
     public string GetPODInformation()
     {

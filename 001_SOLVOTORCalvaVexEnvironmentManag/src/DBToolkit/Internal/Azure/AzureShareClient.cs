@@ -37,8 +37,7 @@ namespace SOLVOTOR.CalvaVex.Environment.Management.DBToolkit.Internal.Azure
                     .GetDirectoryClient(directoryPath.Replace('\\', '/'))
                     .GetFileClient(Path.GetFileName(path));
 
-                bool existence = await file.ExistsAsync();
-                return existence;
+                return await file.ExistsAsync();
             }
             catch (Exception)
             {

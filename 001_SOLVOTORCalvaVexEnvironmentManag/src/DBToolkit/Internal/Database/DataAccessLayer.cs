@@ -76,11 +76,10 @@ internal sealed class DataAccessLayer(string sqlConnectionString)
             var uuid = row[uuidIndex].Trim('\"');
 
             var sql = DatabaseQueryBuilder.DeleteFromTableWhereWithParameters(table);
-            var command = new NpgsqlCommand(sql, connection);
+            await using var command = new NpgsqlCommand(sql, connection);
             command.Parameters.Add(new NpgsqlParameter { Value = environment });
             command.Parameters.Add(new NpgsqlParameter { Value = uuid });
 
-            await using var _ = command;
             await command.ExecuteNonQueryAsync();
         }
     }

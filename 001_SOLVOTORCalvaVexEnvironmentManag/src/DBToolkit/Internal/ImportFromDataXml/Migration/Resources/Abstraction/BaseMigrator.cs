@@ -541,7 +541,7 @@ internal abstract class BaseMigrator<TResource> : IMigrator
             await Write(writer, resource.RelativePath, NpgsqlDbType.Varchar);
             await Write(writer, resource.ParentPath, NpgsqlDbType.Varchar);
             await Write(writer, resource.TreeDepth, NpgsqlDbType.Integer);
-            await writer.WriteAsync((int)resource.Type, NpgsqlDbType.Integer);
+            await writer.WriteAsync(resource.Type, NpgsqlDbType.Integer);
 
             await ExportResourceSpecificInformationToSqlAsync(resource, writer);
         }
