@@ -1,37 +1,11 @@
 /*
- * Base record for command results, holding the dry-run flag and the collected log lines, with a
- * hand-built text form that derived results extend through PrintMembers.
+ * Base record for command results, holding the dry-run flag and the collected log lines. The
+ * record's text form prints the log list's type name rather than the lines.
  */
-using System.Text;
-
 namespace SOLVOTOR.CalvaVex.Environment.Management.Commands;
 
 public abstract record ResultBase
 {
     public bool DryRun { get; init; }
     public IList<string> Log { get; init; } = new List<string>();
-
-    public override string ToString()
-    {
-        StringBuilder builder = new();
-
-        builder.Append("ResultBase");
-        builder.Append(" { ");
-        if (PrintMembers(builder))
-            builder.Append(' ');
-
-        builder.Append('}');
-        return builder.ToString();
-    }
-
-    protected virtual bool PrintMembers(StringBuilder builder)
-    {
-        builder.Append("DryRun = ");
-        builder.Append(DryRun.ToString());
-        builder.Append(", Log = ");
-        // Appending the list writes whatever its ToString returns, which for List<string> is the
-        // type name rather than the lines.
-        builder.Append(Log);
-        return true;
-    }
 }
