@@ -12,7 +12,7 @@ using System.Xml.Linq;
 
 namespace SOLVOTOR.CalvaVex.Environment.Management.Export;
 
-internal abstract class XmlDataProcessor
+internal static class XmlDataProcessor
 {
 	public static bool NormalizePathsInDocument(XDocument document)
 	{

@@ -16,7 +16,7 @@ internal sealed class AccessTokenResponse
 
 		try
 		{
-			var jsonObject = Newtonsoft.Json.Linq.JObject.Parse(responseContent);
+			var jsonObject = JObject.Parse(responseContent);
 			AccessToken = jsonObject["access_token"]?.Value<string>();
 			Error = jsonObject["error"]?.Value<string>();
 			ErrorDescription = jsonObject["error_description"]?.Value<string>();

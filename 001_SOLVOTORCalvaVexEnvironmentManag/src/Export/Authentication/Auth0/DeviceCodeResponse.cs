@@ -16,7 +16,7 @@ internal sealed class DeviceCodeResponse
 
 		try
 		{
-			var jsonObject = Newtonsoft.Json.Linq.JObject.Parse(responseContent);
+			var jsonObject = JObject.Parse(responseContent);
 			DeviceCode = jsonObject["device_code"]?.Value<string>() ?? throw new ArgumentException(nameof(DeviceCode));
 			UserCode = jsonObject["user_code"]?.Value<string>() ?? throw new ArgumentException(nameof(UserCode));
 			VerificationUriComplete = jsonObject["verification_uri_complete"]?.Value<string>() ??
